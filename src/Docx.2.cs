@@ -196,7 +196,7 @@ static partial class Docx
             var run = new Run();
             // An empty rPr is left out.
             if (props.HasChildren) run.AppendChild(props);
-            run.AppendChild(kind switch
+            run.AppendChild<OpenXmlElement>(kind switch
             {
                 "tab" => new TabChar(),
                 "br" => new Break(),
@@ -360,5 +360,7 @@ static partial class Docx
         public string Kind = "p"; // p, q, code, h1..h6, ul, ol, f, table or br
         public string Text = "";
         public List<List<string>> Rows = new(); // table: rows of cell texts
+        /// <summary>Equal keys mean an unchanged block: kind, level, numbering and text (or every row).</summary>
+        public string Key => string.Join("\u0001", Kind, Level, Numbered, Para ? Text : string.Join("\u0002", Rows.Select(RowKey)));
     }
 }

@@ -13,6 +13,14 @@ static partial class Docx
 
   sealed partial class Look
   {
+    /// <summary>The document's default paragraph style, which a quote or code style is never taken from.</summary>
+    Style defaultFor(string kind) => doc.MainDocumentPart?.StyleDefinitionsPart?.Styles?.Elements<Style>()
+      .FirstOrDefault(s => s.Type?.Value == StyleValues.Paragraph && s.Default?.Value == true);
+
+    /// <summary>True when the candidate is missing or is that default style itself.</summary>
+    static bool sameAs(Style candidate, Style d, WordprocessingDocument doc) =>
+      candidate == null || (d != null && candidate.StyleId?.Value == d.StyleId?.Value);
+
     /// <summary>
     /// The quote/code style for this kind: an existing style of that kind, else a fresh one deriving from Normal.
     /// </summary>

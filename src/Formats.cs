@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Text;
 using System.Drawing.Imaging;
 using System.IO.Compression;
 using System.Text.Encodings.Web;
@@ -42,4 +43,12 @@ internal sealed class Source {
 	public FileInfo Info { get; }
 	public Lazy<byte[]> Bytes { get; }
 	public Lazy<(string Text, bool UTF8, int? Code)> Text { get; }
+}
+
+/// SKELETON (issue 4): the registry of formats.
+internal static class Formats {
+	public static IReadOnlyList<Format> All { get; } = new List<Format>();
+	public static Format ByName(string name) => throw new NotImplementedException();
+	public static Format Of(string id) => throw new NotImplementedException();
+	public static (string Text, bool UTF8, int? Code) Decode(byte[] bytes) => (Encoding.UTF8.GetString(bytes), true, null);
 }

@@ -37,8 +37,8 @@ public sealed partial class MainWindow : Form
 			AIFolder, ServerName, _mcp.Endpoint, _mcp.Token, _mcpConfig, _mcp.Names.ToList(),
 			PromptWithInstructions()));
 		if (session is ILogin login) login.NeedsLogin += () => PushAI("login", "", session);
-		session.Started += id => Push(new JsonObject {
-			["event"] = "ai", ["kind"] = "start", ["env"] = id.ToJsonValue() });
+		session.Started += id => { try { if (!IsDisposed) BeginInvoke(() => Push(new JsonObject {
+			["event"] = "ai", ["kind"] = "start", ["env"] = id.ToJsonValue() })); } catch (Exception) { } };
 		session.TextDelta += text => PushAI("text", text, session);
 		session.ToolUse += name => PushAI("tool", name, session);
 		session.TurnFinished += why => PushAI("finished", why, session);
@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Form
 			// count passes FIND_MOST.
 			if (depth > 2 || out_.Count > FIND_MOST) return;
 			nint h;
-			int rc = at is { } parent ? OpenChildEnum(parent, out h)
+			int rc = at is { } parent ? OpenNetworkEnum(parent, out h)
 				: WNetOpenEnum(2, 1, 0, IntPtr.Zero, out h); // the whole network, connectable resources
 			if (rc != 0) return;                            // refused, or nothing down there at all
 			try {

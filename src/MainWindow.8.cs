@@ -6,6 +6,8 @@ namespace lorneNix;
 
 public sealed partial class MainWindow : Form
 {
+    private List<McpTool> BuildTools() => ToolsFor().ToList();
+
     // Local MCP tools: each one is answered by the window through AskUi.
     private IEnumerable<McpTool> ToolsFor()
     {

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Form
   private System.Windows.Forms.Timer _flush;
 
   /// <summary>The plugged-in disks, each with its handle and its notification registration.</summary>
-  private readonly Dictionary<char, (Microsoft.Win32.SafeHandles.SafeFileHandle handle, nint registration)> _disks = new();
+  private readonly Dictionary<char, (Microsoft.Win32.SafeHandles.SafeFileHandle Disk, nint Note)> _disks = new();
   /// <summary>
   /// These are drive letters that have had a removal query, held until the removal completes or
   /// fails.

@@ -656,7 +656,7 @@ internal static class Online
 
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
         {
-            await using var file = File.OpenRead(_path);
+            using var file = File.OpenRead(_path);
             var buffer = new byte[64 * 1024];
             long sent = 0;
             int last = -1;

@@ -78,3 +78,14 @@ public interface ILogin
     // Null if cancelled; throws if the sign-in failed.
     System.Threading.Tasks.Task<string> LoginAsync();
 }
+
+internal static class StartedFacts
+{
+    /// <summary>The facts of IAI.Started for the page: each name with its status, e.g. {"explorer":"connected"}.</summary>
+    public static System.Text.Json.Nodes.JsonObject ToJsonValue(this IReadOnlyDictionary<string, string> facts)
+    {
+        var o = new System.Text.Json.Nodes.JsonObject();
+        foreach (var pair in facts) o[pair.Key] = pair.Value;
+        return o;
+    }
+}

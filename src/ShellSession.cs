@@ -15,6 +15,28 @@ public sealed class ShellSession : IDisposable
     volatile bool _ended;
     readonly string _seed;
 
+    public ShellSession(string folder, string tools, bool seven, bool profile)
+    {
+        _start = folder;
+        _seed = Guid.NewGuid().ToString("N")[..12];
+        _psi = new ProcessStartInfo
+        {
+            FileName = (seven ? Seven() : null)
+                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"),
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardOutputEncoding = new System.Text.UTF8Encoding(false),
+            StandardErrorEncoding = new System.Text.UTF8Encoding(false),
+        };
+        foreach (var a in new[] { "-NoLogo", profile ? null : "-NoProfile", "-NonInteractive", "-Command", "-" })
+            if (a != null) _psi.ArgumentList.Add(a);
+        // The folder travels in the environment, never between the script's quotes.
+        _psi.Environment["CE_TOOLS"] = tools;
+    }
+
     //pwsh 7 under Program Files or on PATH
     public static bool HasSeven() => Seven() != null;
     static string? Seven()

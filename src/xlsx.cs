@@ -323,7 +323,7 @@ internal static class Xlsx
 
         // Every cell after the first one of a shared formula carries only the index, with empty
         // text. The formula is the first cell's, moved by the distance between them.
-        if (f.FormulaType?.Value?.Equals(Spreadsheet.CellFormulaValues.Shared) == true && formula.Length == 0
+        if (f.FormulaType?.Value.Equals(Spreadsheet.CellFormulaValues.Shared) == true && formula.Length == 0
             && f.SharedIndex?.Value is { } i
                 && shared.TryGetValue(i, out var source))
             formula = Moved(source.Formula, col - source.Column, row - source.Row);
@@ -343,7 +343,7 @@ internal static class Xlsx
         {
             var f = c?.CellFormula;
 
-            if (f?.FormulaType?.Value?.Equals(Spreadsheet.CellFormulaValues.Shared) == true && !string.IsNullOrEmpty(f.Text)
+            if (f?.FormulaType?.Value.Equals(Spreadsheet.CellFormulaValues.Shared) == true && !string.IsNullOrEmpty(f.Text)
                 && f.SharedIndex?.Value is { } index)
             {
                 shared[index] = (col, row, f.Text!);
