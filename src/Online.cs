@@ -17,7 +17,7 @@ namespace lorneNix;
 
 internal static class Online
 {
-    internal const string Server = "https://accounts.example";
+    internal static readonly string Server = Environment.GetEnvironmentVariable("LORNENIX_SERVER") ?? "https://accounts.example";
 
     /// <summary>
     /// 100 MiB, the relay's limit: 100 x 1024 x 1024 bytes.
