@@ -207,7 +207,7 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
         // Made before the login starts so a completion message cannot arrive with no waiter.
         _login = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var start = await Ask("account/login/start", new() { ["type"] = "chatgpt" });
-        Process.Start(new ProcessStartInfo((string?)start["authUrl"] ?? throw new InvalidOperationException("Codex gave no login page.")) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("xdg-open") { ArgumentList = { (string?)start["authUrl"] ?? throw new InvalidOperationException("Codex gave no login page.") } });
         // Completed by account/login/completed, or with false when the program stops.
         if (!await _login.Task)
             return _loginError ?? "The login did not go through.";

@@ -430,7 +430,7 @@ public sealed partial class MainWindow : Form
     {
         if (!File.Exists(path))
             throw new FileNotFoundException($"No such file: {path}");
-        var psi = new ProcessStartInfo(path) { UseShellExecute = true };
+        var psi = new ProcessStartInfo("xdg-open") { ArgumentList = { path } };
         // The using only releases the process handle. It does not wait for the opened program.
         using var p = Process.Start(psi);
         return new JsonObject { ["path"] = new FileInfo(path).FullName };
@@ -439,7 +439,7 @@ public sealed partial class MainWindow : Form
     // The program's home page, in the default browser.
     private static JsonNode OpenSite()
     {
-        var psi = new ProcessStartInfo("https://homepage.example") { UseShellExecute = true };
+        var psi = new ProcessStartInfo("xdg-open") { ArgumentList = { "https://homepage.example" } };
         using var p = Process.Start(psi);
         return new JsonObject();
     }

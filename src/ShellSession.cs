@@ -82,6 +82,8 @@ public sealed class ShellSession : IDisposable
         // first command.
         Write("[Console]::OutputEncoding = New-Object Text.UTF8Encoding $false; $OutputEncoding = New-Object Text.UTF8Encoding $false");
         Write("try { $Host.UI.RawUI.BufferSize = New-Object Management.Automation.Host.Size(500, 50) } catch { }");
+        // The tools folder, from the environment.
+        Write("$tools = $env:CE_TOOLS");
         // Reports a restrictive policy once at start, through the Blocked event.
         Write($"if ((Get-ExecutionPolicy) -in 'Restricted', 'AllSigned') {{ Write-Output ('{Mark} policy ' + (Get-ExecutionPolicy)) }}");
         Goto(_start);
@@ -97,7 +99,11 @@ public sealed class ShellSession : IDisposable
         // Ids start at 1, so the 0 returned when the shell is gone never clashes with a real
         // block.
         var id = ++_blocks;
+        // An earlier block's native exit code is cleared, and a blank line ends a statement of
+        // several lines, so the marker line below always runs apart from it.
+        Write("$LASTEXITCODE = $null");
         Write(command);
+        Write("");
         // A failed cmdlet leaves $LASTEXITCODE unset, so it is reported as 1; success with no
         // native exit code reports 0.
         Write("$__ok=$?; $__c=$LASTEXITCODE; if (-not $__ok -and -not $__c) { $__c = 1 }; if ($null -eq $__c) { $__c = 0 }; " +
