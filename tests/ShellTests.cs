@@ -116,7 +116,7 @@ public sealed class ShellTests : IDisposable
         File.WriteAllText(file, "x");
         var saved = new[] { "PATH", "DISPLAY", "LORNENIX_OPENED" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
         // The recording xdg-open first on PATH, and no desktop to hand on to.
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + saved["PATH"]);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "desktop") + ":" + saved["PATH"]);
         Environment.SetEnvironmentVariable("DISPLAY", null);
         Environment.SetEnvironmentVariable("LORNENIX_OPENED", log);
         string[] Opened(int n) { SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= n, 10000); return File.ReadAllLines(log); }
