@@ -157,7 +157,9 @@ internal static class Csv
             for (int c = 0; c < shownCols; c++)
             {
                 string text = line is not null && c < line.Count ? line[c] : "";
-                gridded[c] = Xlsx.Lined(text);
+                // In column A a field that would read as a title (## ) or that leads with an
+                // apostrophe gets one more apostrophe, which a save takes off.
+                gridded[c] = (c == 0 && (text.StartsWith("## ", StringComparison.Ordinal) || text.StartsWith('\'')) ? "'" : "") + Xlsx.Lined(text);
                 widths[c] = Math.Max(widths[c], gridded[c].Length);
                 if (grouped.IsMatch(text))
                 {
@@ -193,7 +195,7 @@ internal static class Csv
         List<List<string>> records = lines
             .Skip(1)
             .TakeWhile(l => !l.StartsWith("## ", StringComparison.Ordinal))
-            .Select(l => l.Split('\t').Select(f => Xlsx.Unlined(f)).ToList())
+            .Select(l => l.Split('\t').Select((f, c) => Xlsx.Unlined(c == 0 && f.StartsWith('\'') ? f.Substring(1) : f)).ToList())
             .ToList();
         return new JsonObject { ["cells"] = new JsonArray(), ["formatting"] = Render(name, records, sep == ";" ? ';' : ',').Item2 };
     }
@@ -218,7 +220,7 @@ internal static class Csv
         foreach ((string reference, string content) in pages[0].Cells)
         {
             (int column, int row) = Xlsx.Place(reference);
-            grid[(row, column)] = Xlsx.Unlined(content);
+            grid[(row, column)] = Xlsx.Unlined(column == 1 && content.StartsWith('\'') ? content.Substring(1) : content);
             rows = Math.Max(rows, row);
             cols = Math.Max(cols, column);
         }

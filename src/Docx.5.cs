@@ -90,7 +90,7 @@ static partial class Docx
     {
       var code = Classify(p).Kind == "code";
       // give each child of the runs a run of its own, carrying a copy of the run properties
-      foreach(var r in p.Descendants<Run>().Where(r => r.FirstChild is Text).ToList())
+      foreach(var r in p.Descendants<Run>().Where(r => r.Elements<Text>().Any()).ToList())
       {
         // Every non-property child moves into its own run with a copy of the properties, so a
         // later split or reformat touches only one piece.

@@ -1,3 +1,6 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Wordprocessing;
+
 namespace lorneNix;
 
 internal static partial class Docx
@@ -24,14 +27,40 @@ internal static partial class Docx
 
 internal static partial class Docx
 {
-    /// <summary>SKELETON (issue 4): what Rewrite keeps of a paragraph around its new runs.</summary>
+    /// <summary>What Rewrite keeps of a paragraph around its new runs.</summary>
     private sealed class bk
     {
-        public List<DocumentFormat.OpenXml.OpenXmlElement> first, last;
-        public Queue<DocumentFormat.OpenXml.OpenXmlElement> images;
-        public DocumentFormat.OpenXml.Wordprocessing.RunProperties[] looks;
-        public Func<int, DocumentFormat.OpenXml.Wordprocessing.RunProperties> rk;
-        public void rl(DocumentFormat.OpenXml.Wordprocessing.Paragraph p) { }
-        public DocumentFormat.OpenXml.Wordprocessing.RunProperties rm(int i) => looks != null && i >= 0 && i < looks.Length ? looks[i] : null;
+        public List<OpenXmlElement> first, last;
+        public Queue<OpenXmlElement> images;
+        public RunProperties[] looks;
+        public Func<int, RunProperties> rk;
+
+        /// <summary>
+        /// The children that write no text before the first and after the last one that does
+        /// (bookmarks, a field's start and end), and a copy of each run whose picture has no name,
+        /// in the order the walk meets them.
+        /// </summary>
+        public void rl(Paragraph p)
+        {
+            var kids = p.ChildElements.Where(c => c is not ParagraphProperties).ToList();
+            int a = kids.FindIndex(Writes), z = kids.FindLastIndex(Writes);
+            first.AddRange(a < 0 ? kids : kids.Take(a));
+            if (z >= 0) last.AddRange(kids.Skip(z + 1));
+            foreach (var r in p.Descendants<Run>())
+                if (!r.Ancestors().Any(x => x is DeletedRun or MoveFromRun)
+                    && r.ChildElements.Any(c => IsImage(c) && ImageName(c) == null))
+                    images.Enqueue(r.CloneNode(true));
+        }
+
+        public RunProperties rm(int i) => looks != null && i >= 0 && i < looks.Length ? looks[i] : null;
+
+        /// <summary>Whether an element writes anything in Walk and AppendRun, at any depth.</summary>
+        static bool Writes(OpenXmlElement e) => e switch
+        {
+            ParagraphProperties or DeletedRun or MoveFromRun => false,
+            Text t => t.Text.Length > 0,
+            TabChar or Break or CarriageReturn or NoBreakHyphen or FootnoteReference or EndnoteReference => true,
+            _ => IsImage(e) || e.ChildElements.Any(Writes),
+        };
     }
 }

@@ -158,79 +158,18 @@ static partial class Docx
     static string ImageMark(string? name) => name == null ? "[image]" : $"![{name}](media/{name})";
 
     /// <summary>
-    /// Run content as Markdown dialect. Inside a cell or a code line no emphasis marks are
-    /// written; line breaks become '&lt;br&gt;', page breaks '&lt;page&gt;'. Each run with
-    /// text is added to the units, and its character span to the spans.
+    /// Run content as Markdown dialect, by the walk of Docx.2.cs. Inside a cell or a code line no
+    /// emphasis marks are written; line breaks become '&lt;br&gt;', page breaks '&lt;page&gt;'.
+    /// Each character of text is a unit (anything else one unit), and each child of a run that
+    /// writes text adds its span.
     /// </summary>
     static string Inline(OpenXmlElement para, bool cell, List<(string Text, RunProperties? Props)>? units = null, Look? look = null, bool code = false, List<(int First, int Last, OpenXmlElement Container)>? spans = null)
     {
-        var sb = new StringBuilder();
-        bool bold = false, italic = false, struck = false, plain = cell || code;
-        Walk(para);
+        var scan = new Scan { sb = new StringBuilder(), para = para, cell = cell, code = code, plain = cell || code, look = look, units = units, spans = spans };
+        Walk(para, ref scan);
         // Any marks still open are closed at the end of the paragraph.
-        Characters(false, false, false);
-        return sb.ToString();
-        void Walk(OpenXmlElement e)
-        {
-            switch (e)
-            {
-                case Hyperlink link:
-                {
-                    var target = Target(link, para);
-                    // Marks are closed around the link brackets, so emphasis never straddles '['
-                    // or ']'.
-                    Characters(false, false, false);
-                    if (target != null) sb.Append('[');
-                    foreach (var child in link.ChildElements) Walk(child);
-                    Characters(false, false, false);
-                    if (target != null) sb.Append("](<").Append(target).Append(">)");
-                    break;
-                }
-                case Run r:
-                {
-                    var props = r.RunProperties;
-                    var piece = new StringBuilder();
-                    foreach (var child in r.ChildElements)
-                        switch (child)
-                        {
-                            case DocumentFormat.OpenXml.Wordprocessing.Text t: piece.Append(code ? t.Text : Escape(t.Text, cell)); break;
-                            case TabChar: piece.Append(' '); break;
-                            case Break b: piece.Append(IsPage(b) ? "<page>" : "<br>"); break;
-                            case FootnoteReference fr when fr.Id is { HasValue: true } id:
-                                piece.Append("[^").Append(id.Value).Append(']');
-                                break;
-                            case FootnoteReferenceMark: break; // the reference carries the note
-                            default: if (IsImage(child)) piece.Append(ImageMark(ImageName(child))); break;
-                        }
-                    // Runs that add no characters change no marks and add no span.
-                    if (piece.Length == 0) break;
-                    Characters(!plain && On(props?.Bold), !plain && On(props?.Italic), !plain && On(props?.Strike));
-                    var start = sb.Length;
-                    sb.Append(piece);
-                    units?.Add((piece.ToString(), props));
-                    // the half-open span these characters cover
-                    spans?.Add((start, sb.Length, r));
-                    break;
-                }
-                default:
-                    foreach (var child in e.ChildElements) Walk(child);
-                    break;
-            }
-        }
-        // open marks close innermost first, then the wanted ones open outermost first
-        void Characters(bool wantBold, bool wantItalic, bool wantStruck)
-        {
-            // When the wanted marks equal the open ones, nothing is written, so neighbouring runs
-            // with the same look share one pair of marks.
-            if (bold == wantBold && italic == wantItalic && struck == wantStruck) return;
-            if (struck) sb.Append("~~");
-            if (italic) sb.Append('*');
-            if (bold) sb.Append("**");
-            bold = wantBold; italic = wantItalic; struck = wantStruck;
-            if (bold) sb.Append("**");
-            if (italic) sb.Append('*');
-            if (struck) sb.Append("~~");
-        }
+        SyncMarks(false, false, false, ref scan);
+        return scan.sb.ToString();
     }
 
     /// <summary>A hyperlink's target: '#anchor' for an internal one, else the main part's relationship for it.</summary>

@@ -384,14 +384,14 @@ internal static class Xlsx
         .Replace("\r", "").Replace("\n", "<br>").Replace("\t", "<tab>");
 
     // An apostrophe leads a value that would otherwise read as a formula, or
-    // that leads with an apostrophe itself.
-    private static string Escape(string s)
+    // in column A as a sheet's title, or that leads with an apostrophe itself.
+    private static string Escape(string s, bool first)
     {
         var lined = Lined(s);
-        // A value leading with "=", "{=" or an apostrophe gets one more apostrophe, which Unescape
-        // takes off.
+        // A value leading with "=", "{=", an apostrophe or (in column A) "## " gets one more
+        // apostrophe, which Unescape takes off.
         return lined.StartsWith('=') || lined.StartsWith("{=", StringComparison.Ordinal)
-            || lined.StartsWith('\'') ? "'" + lined : lined;
+            || lined.StartsWith('\'') || first && lined.StartsWith("## ", StringComparison.Ordinal) ? "'" + lined : lined;
     }
 
     private static (string Text, JsonObject Formatting)? Render(SpreadsheetDocument doc, long cap = long.MaxValue)
@@ -451,7 +451,7 @@ internal static class Xlsx
                         rows[row] = cells = [];
                     // A formula is shown as written. A plain value is escaped so it cannot read as
                     // one.
-                    cells[col] = (f is null ? Escape(shown) : Lined(f), Lined(shown).Length);
+                    cells[col] = (f is null ? Escape(shown, col == 1) : Lined(f), Lined(shown).Length);
                     if (f is not null)
                         values[LettersOf(col) + row.ToString(CultureInfo.InvariantCulture)] = Lined(shown);
                     // A plain value with no type of its own is a number.
