@@ -25,7 +25,8 @@
      app.openFile(panel, path)  hook for View mode: view.js replaces it (default: Properties).
      app.rowHook(panel, entry, tr)  hook called for each list row drawn (marks).
      app.hidden, app.setHidden(bool); app.clip {paths, effect}; app.jobs Map id → {id, label, percent,
-         why?}; app.home; app.info (start's `app`); app.state (the saved state as loaded).
+         why?}; app.home, app.seven, app.info (start's `app`); app.state (the saved
+         state as loaded).
      app.say(panel, text, isError) writes the panel's status line.
    Actions (what the buttons call; the optional arguments prefill the dialog, for the AI's tools):
      app.actions.newFolder(p, name) newFile(p, name) rename(p, path, name) del(p, paths)
@@ -402,7 +403,7 @@ function openDialog(o) {
   if (o.text) add('p', 'text', o.text);
   const inputs = {};
   for (const f of o.fields || []) {
-    const row = add('label', 'field ' + (f.type || 'text'));
+    const row = add(f.type === 'checks' ? 'div' : 'label', 'field ' + (f.type || 'text'));
     if (f.type === 'checks') {
       row.append(f.label);
       const list = row.appendChild(document.createElement('div'));
@@ -501,10 +502,10 @@ function drawJobs() {
       b.textContent = 'Dismiss';
       b.onclick = () => { jobs.delete(j.id); drawJobs(); };
     } else {
-      const bar = document.createElement('progress');
-      bar.max = 100;
-      bar.value = j.percent;
-      row.append(j.label + ' ', bar, ` ${j.percent}% `);
+      const meter = document.createElement('progress');
+      meter.max = 100;
+      meter.value = j.percent;
+      row.append(j.label + ' ', meter, ` ${j.percent}% `);
       b.textContent = 'Stop';
       b.onclick = () => call('job-stop', { id: j.id });
     }
