@@ -123,7 +123,7 @@ $('.add').onclick = async () => {
   const r = await ask('online-add-pc', args);
   if (r && r.full) app.openDialog({
     title: 'The account is full', text: 'Choose a PC to take off the account, to make room for this one.', ok: 'Remove it and add this PC',
-    fields: [{ id: 'remove', label: 'PC', type: 'select', options: r.pcs.map(pc => [pc.key_id, `${pc.pc_name} (${pc.key_id.slice(0, 8)}), added ${when(pc.added_ts)}`]) }],
+    fields: [{ id: 'remove', label: 'PC', type: 'select', value: r.pcs[0].key_id, options: r.pcs.map(pc => [pc.key_id, `${pc.pc_name} (${pc.key_id.slice(0, 8)}), added ${when(pc.added_ts)}`]) }],
     run: async v => {
       const again = await ask('online-add-pc', { ...args, remove: v.remove });
       if (again && again.joined) joined(again);
@@ -186,6 +186,7 @@ async function share(args) {
   sharing.delete(args.tag);
   row.textContent = '';
   if (!r) return row.remove();
+  said('Shared ' + args.name + '.');
   row.append(args.name + ': ', link(r.link));
   if (r.qr) row.append(Object.assign(document.createElement('div'), { innerHTML: r.qr }));
   shares();
