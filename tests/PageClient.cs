@@ -39,6 +39,8 @@ sealed class PageClient : IDisposable
         var page = new PageClient();
         // In the Window collection no other window starts meanwhile, so the "page:" line read is its own.
         Environment.SetEnvironmentVariable("LORNENIX_BROWSER", "none");
+        // As Program.Main does: the legacy code pages (the page server's HttpListener meets them too).
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         var was = Console.Out;
         var seen = new Watch(was);
         Console.SetOut(seen);

@@ -1,5 +1,6 @@
 /* Stands in for the Windows DLLs the program calls (Mono maps them here: src/App.config):
  *   kernel32.dll GetLocaleInfoEx, GetACP - this machine's C locale (nl_langinfo); ANSI code page 1252
+ *                GetCPInfoExW - asked by System.Text.Encoding.CodePages for the ANSI code page (0)
  *   shell32.dll  SHFileOperationW        - copy / move into a folder, delete to the freedesktop trash
  *   mpr.dll      WNetOpenEnum, WNetEnumResource, WNetCloseEnum, WNetGetConnection - there is no
  *                Windows network here, and they say so
@@ -26,6 +27,22 @@ typedef uint16_t WCHAR;
 /* ---- kernel32 ---- */
 
 unsigned GetACP(void) { return 1252; }
+
+/* CPINFOEXW: the ANSI code page (0) and 1252 itself are 1252, single-byte; 0 for any other. */
+typedef struct { unsigned MaxCharSize; unsigned char DefaultChar[2], LeadByte[12];
+                 uint16_t UnicodeDefaultChar; unsigned CodePage; uint16_t CodePageName[260]; } CPINFOEXW;
+
+int GetCPInfoExW(unsigned page, unsigned flags, CPINFOEXW *info)
+{
+    (void)flags;
+    if ((page != 0 && page != 1252) || !info) return 0;
+    memset(info, 0, sizeof *info);
+    info->MaxCharSize = 1;
+    info->DefaultChar[0] = '?';
+    info->UnicodeDefaultChar = '?';
+    info->CodePage = 1252;
+    return 1;
+}
 
 /* A strftime date picture in Windows' spelling; 0 when a part has none. */
 static int picture(const char *f, char *out, size_t size)
