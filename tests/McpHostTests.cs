@@ -37,7 +37,7 @@ public class McpHostTests
     [Fact]
     public async Task A_tool_call_is_answered_by_the_page_through_the_window()
     {
-        string home = Path.Combine(Path.GetTempPath(), "lornenix-mcp-" + Guid.NewGuid().ToString("N"));
+        string home = Path.Combine(Path.GetTempPath(), "lornenix-mcptest-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         McpHost mcp = null;
         try
