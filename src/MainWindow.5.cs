@@ -268,6 +268,7 @@ public sealed partial class MainWindow : Form
                 status = result == null ? "done" : result == "stopped" ? "stopped" : "failed";
                 if (status == "failed") detail = result!;
             }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested) { status = "stopped"; }
             catch (Exception ex) { status = "failed"; detail = ex.Message; }
             finally { lock (_jobStops) _jobStops.Remove(id); }
             PushJob(id, op, to, status, detail);

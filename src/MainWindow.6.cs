@@ -280,9 +280,9 @@ public sealed partial class MainWindow : Form
     static string? Unlock(string zip, string to, string password, Func<string, bool>? wanted,
                           CancellationToken stop, Action<double> told)
     {
-        // The trailing backslash makes the prefix test below match whole folder names. Without it,
+        // The trailing separator makes the prefix test below match whole folder names. Without it,
         // a target of C:\out would also accept C:\outside\x.
-        var dest = Path.GetFullPath(to).TrimEnd('\\') + "\\";
+        var dest = Path.GetFullPath(to).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using var archive = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip) { Password = password };
         var files = archive.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>()
                            .Where(e =>
@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Form
         {
             stop.ThrowIfCancellationRequested();
             var rel = Inside(e.Name)!;
-            var target = Path.GetFullPath(Path.Combine(to, rel.Replace('/', '\\')));
+            var target = Path.GetFullPath(Path.Combine(to, rel.Replace('/', Path.DirectorySeparatorChar)));
             // Entry names may contain ".." steps. Each resolved target must stay under dest, and
             // the first entry that escapes stops the unpack with a reason. Files written before it
             // stay on disk.
@@ -320,7 +320,7 @@ public sealed partial class MainWindow : Form
     static string? Unpack(string zip, string to, Func<string, bool>? wanted,
                           CancellationToken stop, Action<double> told)
     {
-        var dest = Path.GetFullPath(to).TrimEnd('\\') + "\\";
+        var dest = Path.GetFullPath(to).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
 
         var files = archive.Entries
@@ -336,7 +336,7 @@ public sealed partial class MainWindow : Form
         {
             stop.ThrowIfCancellationRequested();
             var rel = Inside(e.FullName)!;
-            var target = Path.GetFullPath(Path.Combine(to, rel.Replace('/', '\\')));
+            var target = Path.GetFullPath(Path.Combine(to, rel.Replace('/', Path.DirectorySeparatorChar)));
 
             // The zip is allowed to name its way anywhere on the disk.
             if (!target.StartsWith(dest, StringComparison.OrdinalIgnoreCase))

@@ -24,7 +24,7 @@
      app.render(panel) after changing sort / filter; app.select(panel, paths) replaces the selection.
      app.openFile(panel, path)  hook for View mode: view.js replaces it (default: Properties).
      app.rowHook(panel, entry, tr)  hook called for each list row drawn (marks).
-     app.hidden, app.setHidden(bool); app.clip {paths, effect}; app.jobs Map id → {id, label, percent,
+     app.hidden, app.setHidden(bool); app.clip {paths, effect}; app.jobs Map id → {id, label, percent, stoppable,
          why?}; app.home, app.seven, app.info (start's `app`); app.state (the saved
          state as loaded).
      app.say(panel, text, isError) writes the panel's status line.
@@ -474,7 +474,9 @@ const jobs = new Map();
 
 async function job(p, op, args, label) {
   const r = await call(op, args);
-  jobs.set(r.id, { id: r.id, label, percent: 0, from: p });
+  // Only zipping and unzipping report progress and stop; a copy, move or delete is the system's
+  // own file operation (on Windows with its own progress window).
+  jobs.set(r.id, { id: r.id, label, percent: 0, from: p, stoppable: op === 'compress' || op === 'extract' });
   drawJobs();
 }
 
@@ -483,12 +485,13 @@ on('job-progress', m => {
   if (j) { j.percent = m.percent; drawJobs(); }
 });
 
-on('job', m => {
+on('job', async m => {
   const j = jobs.get(m.id) || { id: m.id, label: m.op };
-  for (const p of panels) if (p.mode === 'files' && (p.path === m.to || p === j.from)) showFiles(p);
+  const shown = panels.filter(p => p.mode === 'files' && (p.path === m.to || p === j.from)).map(p => showFiles(p));
   if (m.kind === 'failed') { j.why = m.why || 'failed'; jobs.set(m.id, j); } else jobs.delete(m.id);
-  if (m.kind === 'stopped' && j.from) say(j.from, j.label + ': stopped');
   drawJobs();
+  // Said once the lists are back, which would write over it.
+  if (m.kind === 'stopped' && j.from) { await Promise.all(shown); say(j.from, j.label + ': stopped'); }
 });
 
 function drawJobs() {
@@ -501,14 +504,14 @@ function drawJobs() {
       row.append(j.label + ' failed: ' + j.why + ' ');
       b.textContent = 'Dismiss';
       b.onclick = () => { jobs.delete(j.id); drawJobs(); };
-    } else {
+    } else if (j.stoppable) {
       const meter = document.createElement('progress');
       meter.max = 100;
       meter.value = j.percent;
       row.append(j.label + ' ', meter, ` ${j.percent}% `);
       b.textContent = 'Stop';
       b.onclick = () => call('job-stop', { id: j.id });
-    }
+    } else { row.append(j.label + ' ', document.createElement('progress')); continue; }
     row.append(b);
   }
 }
@@ -647,13 +650,13 @@ const actions = {
   copy: (p, paths = some(p), to = other(p).path) => transfer(p, 'copy', paths, to),
   move: (p, paths = some(p), to = other(p).path) => transfer(p, 'move', paths, to),
 
-  copyFiles: async p => { await call('clip-files', { paths: some(p), effect: 'copy' }); say(p, 'Copied to the clipboard.'); },
-  cutFiles: async p => { await call('clip-files', { paths: some(p), effect: 'move' }); say(p, 'Cut to the clipboard.'); },
+  copyFiles: async p => { await clipFiles(some(p), 'copy'); say(p, 'Copied to the clipboard.'); },
+  cutFiles: async p => { await clipFiles(some(p), 'move'); say(p, 'Cut to the clipboard.'); },
   // A paste is a transfer; a cut is taken off the clipboard once its move has started.
   paste: p => {
     if (!app.clip.paths || !app.clip.paths.length) throw new Error('No files on the clipboard.');
     const move = app.clip.effect === 'move';
-    transfer(p, move ? 'move' : 'copy', app.clip.paths, p.path, move ? () => call('clip-clear') : null);
+    transfer(p, move ? 'move' : 'copy', app.clip.paths, p.path, move ? () => call('clip-clear').then(() => clipped({ paths: [] })) : null);
   },
   copyPath: async p => {
     await call('clip', { text: (p.selection.size ? selected(p) : [p.path]).join('\n') });
@@ -815,7 +818,15 @@ function paintPaste() {
     b.textContent = n ? `Paste (${n})` : 'Paste';
   }
 }
-on('clip', m => { app.clip = m.clip || { paths: [] }; paintPaste(); });
+function clipped(clip) { app.clip = clip || { paths: [] }; paintPaste(); }
+on('clip', m => clipped(m.clip));
+
+// What the page put there is known at once; the core's `clip` push (a clipboard listener, where the
+// system has one) also tells of what other programs put there.
+async function clipFiles(paths, effect) {
+  await call('clip-files', { paths, effect });
+  clipped({ paths, effect });
+}
 
 const app = window.app = {
   call, on, tools: {}, DRIVES, NETWORK,
