@@ -329,6 +329,9 @@ namespace Microsoft.Web.WebView2.Core
                   .then(function (items) {
                     items.forEach(function (it) {
                       after = it.n;
+                      // Each message in a task of its own, as WebView2 delivers them: what one reply
+                      // resolves runs before the next message is heard.
+                      setTimeout(function () {
                       if ('s' in it) {
                         var v;
                         try { v = JSON.stringify((0, eval)(it.s)); } catch (e) { }
@@ -336,6 +339,7 @@ namespace Microsoft.Web.WebView2.Core
                       } else listeners.slice().forEach(function (f) {
                         try { f.call(window.chrome.webview, { data: it.m }); } catch (e) { console.error(e); }
                       });
+                      }, 0);
                     });
                     poll(after);
                   })
