@@ -2,7 +2,8 @@
    It sets app.openFile, registers every open document in app.docs, and gives chat.js app.view:
      open(panel, path) → Promise<doc>;  form(read data) → {text, label, hex?, sheet?, readOnly?}
      diff(a[], b[]) → hunks [{a, n, b, m}]: lines a..a+n-1 of a (0-based) became b..b+m-1 of b
-     draw(doc) after changing doc.marks or doc.suggested;  set(doc, text);  save(doc)
+     draw(doc) after changing doc.marks or doc.suggested;  set(doc, text);  save(doc);  goTo(doc, line)
+     docIn(panel) → the document it shows, or null
    doc: {panel, path, name, folder, format, read, form, saved, ta, title, dirty(), save(), text(),
      unsaved() → changed lines, marks Map line → note, suggested [{from, to, old[], lines[], note}]
      (lines 1-based; old is what from..to held when suggested), apply(s), discard(s)}
@@ -245,7 +246,7 @@ function draw(doc) {
   doc.mark.textContent = doc.dirty() ? ' \u25CF unsaved ' : ' ';
   const n = doc.ta.value.split('\n').length, g = doc.gutter, width = String(n).length;
   const suggested = new Set();
-  for (const s of doc.suggested) for (let l = s.from; l <= s.to; l++) suggested.add(l);
+  for (const s of doc.suggested) for (const h of diff(s.old, s.lines)) for (let l = 0; l < Math.max(h.n, 1); l++) suggested.add(s.from + h.a + l);
   g.textContent = '';
   let run = '';
   for (let l = 1; l <= n; l++) {
@@ -283,7 +284,8 @@ function drawSuggested(doc) {
     const item = box.appendChild(el('div', 'suggestion'));
     item.tabIndex = 0;
     item.append(el('div', 'dim', `Suggested for line${s.from === s.to ? ' ' + s.from : `s ${s.from}-${s.to}`}${s.note ? ': ' + s.note : ''}`),
-      el('pre', 'del', s.old.map(l => '- ' + l).join('\n')), el('pre', 'add', s.lines.map(l => '+ ' + l).join('\n')),
+      ...diff(s.old, s.lines).flatMap(h => [el('pre', 'del', s.old.slice(h.a, h.a + h.n).map((l, i) => `- ${s.from + h.a + i}: ${l}`).join('\n')),
+        el('pre', 'add', s.lines.slice(h.b, h.b + h.m).map(l => '+ ' + l).join('\n'))]),
       button('Apply (Enter)', () => act(doc, () => apply(doc, s))), button('Discard (Esc)', () => doc.discard(s)));
     item.onkeydown = e => {
       if (e.key === 'Enter') { e.preventDefault(); act(doc, () => apply(doc, s)); }
@@ -467,5 +469,5 @@ app.openFile = async (p, path) => {
   try { await open(p, path); } catch (e) { app.say(p, e.message, true); }
 };
 
-app.view = { open, form, diff, draw, set, save, docIn, bytesOf, hexOf };
+app.view = { open, form, diff, draw, set, save, docIn, goTo };
 })();
