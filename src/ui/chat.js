@@ -87,7 +87,7 @@ function versions(ais) {
   ais = ais || {};
   choice.textContent = '';
   for (const id of ['claude', 'codex'])
-    choice.add(new Option(`${id === 'claude' ? 'Claude Code' : 'Codex'} ${id in ais ? ais[id] || '(not found)' : ''}`, id));
+    choice.add(new Option(ais[id] || `${id === 'claude' ? 'Claude Code' : 'Codex'}${id in ais ? ' (not found)' : ''}`, id));
   choice.value = set.ai;
 }
 

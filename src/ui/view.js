@@ -365,7 +365,7 @@ async function props(doc) {
   const a = await app.call('about', { path: doc.path });
   app.openDialog({
     title: 'Properties', ok: 'Close',
-    text: Object.entries(a).filter(([k, v]) => k !== 'kind' && v != null)
+    text: Object.entries(a).filter(([k, v]) => k !== 'kind' && v != null && v !== '')
       .map(([k, v]) => `${k}: ${k === 'bytes' ? app.fmtSize(v) + ` (${v} bytes)` : Array.isArray(v) ? v.join(', ') : v}`).join('\n'),
   });
 }
@@ -382,7 +382,7 @@ function compareDialog(doc) {
   const left = doc.panel === app.left ? doc : other(doc), right = left === doc ? other(doc) : doc;
   const a = left.text().split('\n'), b = right.text().split('\n'), hunks = diff(a, b);
   const d = app.openDialog({ title: `Compare ${left.name} and ${right.name}`, wide: true, ok: 'Close',
-    text: hunks.length ? `${hunks.length} differences` : 'The same, line by line.' });
+    text: hunks.length ? `${hunks.length} difference${hunks.length === 1 ? '' : 's'}` : 'The same, line by line.' });
   const pre = d.body.appendChild(el('pre', 'found'));
   const span = (at, n) => n ? `${at + 1}-${at + n}` : `after ${at}`;
   pre.textContent = hunks.map(h => `@@ left ${span(h.a, h.n)}, right ${span(h.b, h.m)}\n`
