@@ -515,8 +515,9 @@ function filterOf(args) {
     about.push(args.kind);
   }
   const day = (s, end) => {
-    if (!/^\d{4}-\d{2}-\d{2}$/.test(s)) throw new Error(`Not a date: ${s} (say 2026-09-08)`);
-    return new Date(s + 'T00:00').getTime() + (end ? 86399999 : 0);
+    const ms = /^\d{4}-\d{2}-\d{2}$/.test(s) ? new Date(s + 'T00:00').getTime() : NaN;
+    if (isNaN(ms)) throw new Error(`Not a date: ${s} (say 2026-09-08)`);
+    return ms + (end ? 86399999 : 0);
   };
   if (args.min_size) { t.min_size = app.parseSize(args.min_size); about.push('at least ' + args.min_size); }
   if (args.max_size) { t.max_size = app.parseSize(args.max_size); about.push('at most ' + args.max_size); }
@@ -857,7 +858,7 @@ app.tools = {
     if (args.regex) f.regex = args.regex;
     const r = await app.call('find', f);
     const tail = (r.cancelled ? '; stopped by the user' : r.stopped ? '; stopped after 10 seconds, so not everything was searched' : '') + (r.cloud ? `; ${r.cloud} cloud-only files not read` : '');
-    if (r.groups) return `${r.total} files exist more than once, in ${r.groups.length} groups${tail}:\n` + r.groups.map(g =>
+    if (r.groups) return `${r.total} files exist more than once, in ${r.groups.length} group${r.groups.length === 1 ? '' : 's'}${tail}:\n` + r.groups.map(g =>
       `${g.copies.length} copies of ${app.fmtSize(g.bytes)}:\n` + g.copies.map(c => '  ' + addr('file', c.path)).join('\n')).join('\n');
     const shown = r.results.slice(0, 200);
     const lines = args.content || args.regex ? await findLines(shown, args.regex ? new RegExp(args.regex, 'i') : matcher({ text: args.content })) : shown.map(entryAddr);

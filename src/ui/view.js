@@ -259,10 +259,15 @@ function draw(doc) {
   }
   g.append(run);
   g.scrollTop = doc.ta.scrollTop;
-  const marks = [...doc.marks].sort((a, b) => a[0] - b[0]);
+  // Marked lines in runs of one note: 3-5 why.
+  const marks = [];
+  for (const [l, note] of [...doc.marks].sort((a, b) => a[0] - b[0])) {
+    const last = marks[marks.length - 1];
+    if (last && last[1] === l - 1 && last[2] === note) last[1] = l; else marks.push([l, l, note]);
+  }
   doc.marksEl.textContent = '';
-  if (marks.length) doc.marksEl.append('Marked: ', ...marks.map(([l, note]) => {
-    const b = button(`${l}${note ? ' ' + note : ''}`, () => goTo(doc, l));
+  if (marks.length) doc.marksEl.append('Marked: ', ...marks.map(([l, to, note]) => {
+    const b = button(`${l}${to > l ? '-' + to : ''}${note ? ' ' + note : ''}`, () => goTo(doc, l));
     b.className = 'link';
     return b;
   }));
