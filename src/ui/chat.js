@@ -25,6 +25,7 @@ const settings = document.getElementById('settings');
 const field = (label, input) => { const l = settings.appendChild(el('label', 'field')); l.append(label, input); return input; };
 const instructions = field('Your instructions to the AI (sent when it starts or a new chat begins)', el('textarea'));
 instructions.rows = 4;
+settings.append(el('div', 'dim', 'How the AI is to read you (untick for the other way):'));
 const howBoxes = HOW.map(([id, text]) => {
   const l = settings.appendChild(el('label', 'field checkbox')), c = l.appendChild(el('input'));
   c.type = 'checkbox';
@@ -93,13 +94,13 @@ function versions(ais) {
 
 async function start() {
   await app.call('ready', { ai: choice.value, instructions: set.instructions.trim() || undefined });
-  state.textContent = 'Starting...';
+  state.textContent = 'Started';
 }
 async function newChat() {
   await app.call('new-chat', { ai: choice.value, instructions: set.instructions.trim() || undefined });
   log.textContent = '';
   lastWindow = '';
-  state.textContent = 'Starting a new chat...';
+  state.textContent = 'A new chat started';
 }
 async function off() {
   await app.call('ai-off');
@@ -114,11 +115,11 @@ async function say() {
   const text = `<window>\n${key === lastWindow ? 'unchanged' : whole}\n</window>\n${howToRead()}<said>\n${said}\n</said>`;
   // The texts as the turn found them, for its Undo.
   turn = { before: new Map([...app.docs].map(d => [d, d.text()])), changed: false };
-  await app.call('say', { text });
+  const you = line('you', 'You: ' + said);
+  answer = null;
+  try { await app.call('say', { text }); } catch (e) { you.remove(); throw e; }
   lastWindow = key;
   input.value = '';
-  line('you', said);
-  answer = null;
   state.textContent = 'Answering...';
 }
 
@@ -132,7 +133,12 @@ app.on('ai', m => {
     case 'ready': state.textContent = 'Ready'; login.hidden = true; break;
     case 'start': state.textContent = 'Ready; tools: ' + Object.entries(m.env || {}).map(([k, v]) => `${k} ${v}`).join(', '); break;
     case 'text': answerEl().append(m.text); log.scrollTop = log.scrollHeight; break;
-    case 'tool': answerEl().append(el('div', 'tool', 'tool: ' + m.text)); break;
+    case 'tool': {
+      // The AI's report of a call and the window's own notice of it name the same tool once.
+      const name = m.text.replace(/^mcp__[^_]+__/, ''), last = answerEl().lastChild;
+      if (!(last && last.textContent === 'tool: ' + name)) answerEl().append(el('div', 'tool', 'tool: ' + name));
+      break;
+    }
     case 'finished':
       if (m.text) line('error', m.text);
       state.textContent = 'Ready';
@@ -147,7 +153,7 @@ app.on('ai', m => {
       break;
     case 'compacted': line('note', 'The conversation was summarised to fit.'); break;
     case 'login': login.hidden = false; state.textContent = 'The AI asks you to log in.'; break;
-    case 'logged-in': login.hidden = true; line('note', 'Logged in.'); break;
+    case 'logged-in': login.hidden = true; state.textContent = 'Ready'; line('note', 'Logged in.'); break;
     case 'error': line('error', m.text); break;
     case 'exited': state.textContent = 'Off'; line('note', 'The AI stopped' + (m.text ? ': ' + m.text : '.')); answer = null; break;
   }
