@@ -7,6 +7,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace lorneNix.Tests;
 
+[Collection("Window")]
 public class McpHostTests
 {
     private static async Task<(HttpStatusCode Status, string Body)> PostAsync(HttpClient http, string url, string body)
