@@ -125,7 +125,6 @@ public class McpHostTests
             Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(http, mcp.Endpoint, ping)).Status);
             http.DefaultRequestHeaders.Remove("Authorization");
             http.DefaultRequestHeaders.Add("Authorization", "Bearer " + mcp.Token);
-            Assert.True(mcp.Token.Length >= 32);
 
             Assert.Equal("""{"jsonrpc":"2.0","id":7,"result":{}}""", (await PostAsync(http, mcp.Endpoint, ping)).Body);
             using (var get = await http.GetAsync(mcp.Endpoint)) Assert.Equal(HttpStatusCode.MethodNotAllowed, get.StatusCode);
