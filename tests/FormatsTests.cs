@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -13,11 +11,7 @@ public sealed class FormatsTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     // The core's own file ops, as the page's read / write / new-file reach them.
-    static object Call(string name, params object[] args)
-    {
-        try { return typeof(MainWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!; }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
-    }
+    static object Call(string name, params object[] args) => Core.Call(null, name, args);
     static JsonObject Read(string path) => (JsonObject)Call("ReadFile", path);
     static JsonObject Write(string path, JsonObject args) => (JsonObject)Call("WriteByFormat", path, args);
     string New(string name, string text = "") => (string)((JsonObject)Call("NewFile", _dir, name, null!, text, false, null!))["path"]!;

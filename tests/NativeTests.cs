@@ -21,11 +21,7 @@ public class NativeTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    static T Call<T>(object? on, string name, params object[] args)
-    {
-        try { return (T)typeof(MainWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)!.Invoke(on, args)!; }
-        catch (TargetInvocationException e) { throw e.InnerException!; }
-    }
+    static T Call<T>(object? on, string name, params object[] args) => (T)Core.Call(on, name, args);
 
     string Make(string name, string text = "x")
     {

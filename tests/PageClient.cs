@@ -1,4 +1,6 @@
 using System.Net.Http;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 
 namespace lorneNix.Tests;
@@ -195,5 +197,17 @@ sealed class PageClient : IDisposable
             _line.Clear();
             if (line.StartsWith("page: ")) Page.TrySetResult(line.Substring(6));
         }
+    }
+}
+
+/// <summary>The window's own functions, private ones too, called as its dispatch calls them: a
+/// failure comes out as the function's own exception.</summary>
+static class Core
+{
+    public static object Call(object on, string name, params object[] args)
+    {
+        const BindingFlags any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+        try { return typeof(MainWindow).GetMethod(name, any)!.Invoke(on, args); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
     }
 }

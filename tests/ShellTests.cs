@@ -43,8 +43,7 @@ public sealed class ShellTests : IDisposable
         }
     }
 
-    static object? Call(object? on, string name, params object?[] args) =>
-        typeof(MainWindow).GetMethod(name, Any)!.Invoke(on, args);
+    static object? Call(object? on, string name, params object?[] args) => Core.Call(on, name, args);
 
     [Fact]
     public void Shell_runs_commands_in_a_folder_lists_tools_and_stops()
@@ -127,7 +126,7 @@ public sealed class ShellTests : IDisposable
             Call(null, "OpenSite");
             Assert.Equal(new[] { file, "https://homepage.example" }, Opened(2));
             var missing = Path.Combine(_tmp, "none.txt");
-            Assert.Equal("No such file: " + missing, Assert.Throws<TargetInvocationException>(() => Call(null, "Launch", missing)).InnerException!.Message);
+            Assert.Equal("No such file: " + missing, Assert.Throws<FileNotFoundException>(() => Call(null, "Launch", missing)).Message);
         }
         finally { foreach (var v in saved) Environment.SetEnvironmentVariable(v.Key, v.Value); }
     }
