@@ -3,8 +3,7 @@
    from the defaults) and <said>, as the system prompt in MainWindow.cs describes. */
 'use strict';
 (() => {
-const el = (tag, cls, text) => Object.assign(document.createElement(tag), cls ? { className: cls } : {}, text != null ? { textContent: text } : {});
-const button = (label, fn) => Object.assign(el('button', '', label), { type: 'button', onclick: fn });
+const { el, button } = app.view;
 const q = s => `"${s}"`;
 const panels = () => [app.left, app.right];
 const docOf = p => app.view.docIn(p);

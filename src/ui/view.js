@@ -3,7 +3,7 @@
      open(panel, path) → Promise<doc>;  form(read data) → {text, label, hex?, sheet?, readOnly?}
      diff(a[], b[]) → hunks [{a, n, b, m}]: lines a..a+n-1 of a (0-based) became b..b+m-1 of b
      draw(doc) after changing doc.marks or doc.suggested;  set(doc, text);  save(doc);  goTo(doc, line)
-     docIn(panel) → the document it shows, or null
+     docIn(panel) → the document it shows, or null;  el(tag, cls, text), button(label, fn, title) make elements
    doc: {panel, path, name, folder, format, read, form, saved, ta, title, dirty(), save(), text(),
      unsaved() → changed lines, marks Map line → note, suggested [{from, to, old[], lines[], note}]
      (lines 1-based; old is what from..to held when suggested), apply(s), discard(s)}
@@ -474,5 +474,5 @@ app.openFile = async (p, path) => {
   try { await open(p, path); } catch (e) { app.say(p, e.message, true); }
 };
 
-app.view = { open, form, diff, draw, set, save, docIn, goTo };
+app.view = { open, form, diff, draw, set, save, docIn, goTo, el, button };
 })();
