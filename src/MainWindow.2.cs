@@ -412,8 +412,8 @@ public sealed partial class MainWindow : Form
 
         // When the program file was last written, in local time.
         string built = "";
-        // Without a process path the date stays empty.
-        try { built = File.GetLastWriteTime(Environment.ProcessPath ?? "").ToString("d MMMM yyyy"); }
+        // The program's own file (the process may be a runtime that hosts it); unreadable, the date stays empty.
+        try { built = File.GetLastWriteTime(Application.ExecutablePath).ToString("d MMMM yyyy"); }
         catch (Exception) { }
 
         string webview2 = "";

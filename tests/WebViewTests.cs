@@ -22,6 +22,8 @@ public class WebViewTests : IDisposable
         var start = await page.RequestAsync("start");
         Assert.True((bool)start["ok"], start.ToJsonString());
         Assert.Equal(_dir, (string)start["data"]["home"]);
+        // About's "Built" dates the program's own file, not the runtime that hosts it.
+        Assert.Equal(File.GetLastWriteTime(System.Windows.Forms.Application.ExecutablePath).ToString("d MMMM yyyy"), (string)start["data"]["app"]["built"]);
 
         var list = await page.RequestAsync("list", new JsonObject { ["path"] = _dir });
         Assert.True((bool)list["ok"], list.ToJsonString());
