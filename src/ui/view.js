@@ -196,7 +196,7 @@ function build(p, doc) {
   bar.append(el('b', '', doc.name), doc.mark, el('span', 'dim', f.label));
   const buttons = v.appendChild(el('div', 'bar'));
   if (!f.readOnly) buttons.append(button('Save', () => act(doc, () => save(doc)), 'Ctrl+S'), button('Save as', () => saveAs(doc)));
-  buttons.append(button('Close', () => close(doc)), button('Properties', () => props(doc)),
+  buttons.append(button('Close', () => close(doc)), button('Properties', () => act(doc, () => props(doc))),
     button('Compare', () => act(doc, () => compareDialog(doc)), 'Line by line with the file open in the other panel'));
   if (f.sheet) {
     const sheet = v.appendChild(el('div', 'bar'));
@@ -370,7 +370,7 @@ async function props(doc) {
   const a = await app.call('about', { path: doc.path });
   app.openDialog({
     title: 'Properties', ok: 'Close',
-    text: Object.entries(a).filter(([k, v]) => k !== 'kind' && v != null && v !== '')
+    text: Object.entries(a).filter(([k, v]) => k !== 'kind' && v != null && v !== '' && !(Array.isArray(v) && !v.length))
       .map(([k, v]) => `${k}: ${k === 'bytes' ? app.fmtSize(v) + ` (${v} bytes)` : Array.isArray(v) ? v.join(', ') : v}`).join('\n'),
   });
 }
