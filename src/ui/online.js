@@ -54,7 +54,8 @@ async function refresh() {
   if (!s) return;
   user = s.username;
   connected(s.connected, user);
-  if (s.connected) { account(); shares(); }
+  // Shares only once the account is still there: a removal elsewhere has dropped this PC's key.
+  if (s.connected && await account()) shares();
 }
 
 function showCode(code) {
@@ -71,13 +72,14 @@ $('.save').onclick = () => app.openDialog({
   },
 });
 
+// True while this PC is in the account.
 async function account() {
   const a = await ask('online-account');
-  if (!a) return;
+  if (!a) return false;
   if (!a.connected) {
     connected(false);
     if (a.removed) said('This PC was removed from the account ' + a.username + '.', true);
-    return;
+    return false;
   }
   user = a.username;
   connected(true, user);
@@ -100,6 +102,7 @@ async function account() {
     });
     row.append(b);
   }
+  return true;
 }
 
 function joined(r) {
