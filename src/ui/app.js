@@ -658,8 +658,9 @@ const actions = {
     const move = app.clip.effect === 'move';
     transfer(p, move ? 'move' : 'copy', app.clip.paths, p.path, move ? () => call('clip-clear').then(() => clipped({ paths: [] })) : null);
   },
+  // This PC and Network have no path of their own.
   copyPath: async p => {
-    await call('clip', { text: (p.selection.size ? selected(p) : [p.path]).join('\n') });
+    await call('clip', { text: (p.selection.size || p.path.startsWith('::') ? some(p) : [p.path]).join('\n') });
     say(p, 'Path copied.');
   },
 
