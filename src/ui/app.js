@@ -205,6 +205,7 @@ function setHere(p) {
 const other = p => panels.find(q => q !== p);
 
 async function act(p, name) {
+  p.note = '';
   try { await actions[name](p); } catch (e) { say(p, e.message, true); }
 }
 
@@ -225,6 +226,7 @@ async function showFiles(p, path = p.path) {
 
 function listed(p, l) {
   if (l.path !== p.path) {
+    p.note = '';
     p.selection.clear();
     p.anchor = null;
     p.filter = { name: '' };
@@ -298,7 +300,8 @@ function render(p) {
 
 function status(p) {
   const n = p.rows.length, all = p.entries.length;
-  say(p, (n < all ? `${n} of ${all} items` : `${n} items`) + `, ${p.selection.size} selected`
+  // A job's note outlives the re-lists until the panel's next command.
+  say(p, p.note || (n < all ? `${n} of ${all} items` : `${n} items`) + `, ${p.selection.size} selected`
     + (p.denied ? '; some items could not be read' : '') + (p.searching ? '; still searching the network' : ''));
 }
 
@@ -485,13 +488,12 @@ on('job-progress', m => {
   if (j) { j.percent = m.percent; drawJobs(); }
 });
 
-on('job', async m => {
+on('job', m => {
   const j = jobs.get(m.id) || { id: m.id, label: m.op };
-  const shown = panels.filter(p => p.mode === 'files' && (p.path === m.to || p === j.from)).map(p => showFiles(p));
+  if (m.kind === 'stopped' && j.from) j.from.note = j.label + ': stopped';
+  panels.filter(p => p.mode === 'files' && (p.path === m.to || p === j.from)).forEach(p => showFiles(p));
   if (m.kind === 'failed') { j.why = m.why || 'failed'; jobs.set(m.id, j); } else jobs.delete(m.id);
   drawJobs();
-  // Said once the lists are back, which would write over it.
-  if (m.kind === 'stopped' && j.from) { await Promise.all(shown); say(j.from, j.label + ': stopped'); }
 });
 
 function drawJobs() {
