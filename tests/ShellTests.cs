@@ -113,10 +113,10 @@ public sealed class ShellTests : IDisposable
         var log = Path.Combine(_tmp, "opened.log");
         var file = Path.Combine(_tmp, "a b'c.txt");
         File.WriteAllText(file, "x");
-        var saved = new[] { "PATH", "DISPLAY", "LORNENIX_OPENED" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+        var saved = new[] { "PATH", "LORNENIX_DESKTOP", "LORNENIX_OPENED" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
         // The recording xdg-open first on PATH, and no desktop to hand on to.
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "desktop") + ":" + saved["PATH"]);
-        Environment.SetEnvironmentVariable("DISPLAY", null);
+        Environment.SetEnvironmentVariable("LORNENIX_DESKTOP", null);
         Environment.SetEnvironmentVariable("LORNENIX_OPENED", log);
         string[] Opened(int n) { SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= n, 10000); return File.ReadAllLines(log); }
         try
