@@ -216,10 +216,13 @@ function say(p, text, isError) {
 }
 
 async function showFiles(p, path = p.path) {
+  const from = p.mode === 'files' ? p.path : null;
   try {
     // A share or machine that does not answer would hold the window while it is listed.
     if (path.startsWith('\\\\') && !(await call('reach', { path })).answered) throw new Error('No answer from ' + path);
-    listed(p, await call('list', { path, hidden: app.hidden }));
+    const l = await call('list', { path, hidden: app.hidden });
+    // Overtaken while asked from Files mode: the panel now shows a document or another folder, and stays so.
+    if (from === null || (p.mode === 'files' && p.path === from)) listed(p, l);
     return true;
   } catch (e) { say(p, e.message, true); return false; }
 }
