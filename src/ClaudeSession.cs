@@ -35,6 +35,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
     private volatile bool _closing;
     private volatile bool _needsLogin;
     private int _logins;
+    private Task _sending = Task.CompletedTask;
 
     /// <summary>
     /// Where claude is installed (PRG-AI-005): its own installer, then the
@@ -157,13 +158,17 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
         _psi.CreateNoWindow = true;
         _psi.StandardOutputEncoding = new UTF8Encoding(false);
         _psi.StandardErrorEncoding = new UTF8Encoding(false);
+        // cmd ends its command line at a line break and reads quotes and <, >, & its own way, so a
+        // script launch (Launch has put "/c" and the script first) takes the prompt from a file.
+        var prompt = _psi.ArgumentList.Count > 0 ? Path.ChangeExtension(mcpConfigPath, ".prompt.txt") : null;
+        if (prompt != null) File.WriteAllText(prompt, systemPromptAppendix, new UTF8Encoding(false));
 
         foreach (var a in new[] {
             "-p", "--input-format", "stream-json", "--output-format", "stream-json",
             "--include-partial-messages", "--verbose",
             "--mcp-config", mcpConfigPath, "--strict-mcp-config",
             // the basic instruction set is an appendix, not CLAUDE.md (PRG-AI-001)
-            "--append-system-prompt", systemPromptAppendix,
+            prompt == null ? "--append-system-prompt" : "--append-system-prompt-file", prompt ?? systemPromptAppendix,
             "--permission-mode", "default", "--permission-prompts", "none",
             "--tools", "",          // no shell and no file tools (PRG-AI-010)
             "--no-session-persistence"})
@@ -325,7 +330,8 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
         // Throws at once if no process is running; writing the message then happens in the
         // background.
         if (_proc is null || _proc.HasExited) throw new InvalidOperationException("The AI is not running.");
-        _ = SendAsync(text);
+        // Each message waits for the one before it, so lines never mix or change places.
+        _sending = _sending.ContinueWith(_ => SendAsync(text), TaskScheduler.Default).Unwrap();
     }
 
     private async Task SendAsync(string text)
@@ -435,8 +441,9 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
         // Waiting without a timeout makes sure ExitCode can be read once the streams have closed.
         p.WaitForExit(); // the full exit code, not only the end of the reads
         // After a login the old process is replaced, so its reader ends here without reporting an
-        // exit; only the current process, and only while not closing, raises Exited.
-        if (_closing || p != _proc) return;
+        // exit and lets it go; only the current process, and only while not closing, raises Exited.
+        if (p != _proc) { p.Dispose(); return; }
+        if (_closing) return;
         if (fault.Length > 0) tail.Enqueue(fault); // what claude printed as its error
         var said = string.Join(' ', tail).Trim();
         Exited?.Invoke(said.Length > 0

@@ -279,6 +279,8 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
         var tcs = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
         _waiting[id] = tcs;
         Write(new JsonObject { ["id"] = id, ["method"] = method, ["params"] = args });
+        // Once Codex has stopped, the reader has failed the callers it knew and no answer comes.
+        if (_proc is { HasExited: true }) tcs.TrySetException(new InvalidOperationException("Codex stopped."));
         return tcs.Task;
     }
 

@@ -620,7 +620,9 @@ public sealed partial class MainWindow : Form
         }
         catch (Exception ex)
         {
-            // _mcp stays set on failure, so a later ready tries only the session, not the server.
+            // A failed start leaves no server behind, so a later ready or new chat tries it all again.
+            _mcp?.StopAsync();
+            _mcp = null;
             PushAI("error", "Cannot start the AI: " + ex.Message, null);
         }
     }

@@ -75,6 +75,22 @@ public sealed class AITests : IDisposable
         Assert.Equal("again", Until("finished:").Text);
     }
 
+    // Found as a script, claude runs through cmd, whose command line ends at a line break: the prompt goes in a file.
+    [Fact]
+    public void Claude_as_a_script_takes_its_prompt_from_a_file()
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(_work, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "claude.cmd"), "");
+        Environment.SetEnvironmentVariable("PATH", bin + ";" + _path);
+        using var ai = (ClaudeSession)AIs.Of("claude").Create(new AIStart(_work, "explorer", _mcp.Endpoint, _mcp.Token,
+            Path.Combine(_work, "mcp.json"), _mcp.Names.ToList(), "two\n\"lines\" <said>"));
+        var line = ((System.Diagnostics.ProcessStartInfo)typeof(ClaudeSession).GetField("_psi", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(ai)!).Arguments;
+        Assert.DoesNotContain("\n", line);
+        var file = System.Text.RegularExpressions.Regex.Match(line, "'--append-system-prompt-file' '([^']+)'").Groups[1].Value;
+        Assert.Equal("two\n\"lines\" <said>", File.ReadAllText(file));
+        Assert.EndsWith("'--allowedTools' 'mcp__explorer__get_panels'", line);
+    }
+
     [Fact]
     public async Task Claude_logs_in_answers_calls_a_tool_and_stops()
     {
