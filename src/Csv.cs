@@ -47,7 +47,7 @@ internal static class Csv
 
         int comma = Width(',');
         int semicolon = Width(';');
-        if (semicolon < 0 && comma <= 1)
+        if (comma < 0 && semicolon <= 1)
             return ';';
         if (comma != 1 || semicolon != 1)
             return semicolon > 1 && semicolon >= comma ? ';' : ',';

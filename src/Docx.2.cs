@@ -102,7 +102,8 @@ static partial class Docx
     private static readonly Regex ItemLine = new(@"^( *)([-+]|\d+\.) (.*)$");
     private static readonly Regex RuleCell = new(@"^:?-{3,}:?$");
     // A link right at the position; \G so the regex engine itself refuses to match anywhere else.
-    private static readonly Regex LinkAt = new(@"\G\[((?:\\.|[^\]\\])*)\]\(([^)\s]*)\)");
+    // Its visible text may hold a picture reference, brackets and all (a linked picture).
+    private static readonly Regex LinkAt = new(@"\G\[((?:!\[(?:\\.|[^\]\\])*\]\(media/[^)\s/]+\)|\\.|[^\]\\])*)\]\(([^)\s]*)\)");
     private static readonly Regex NoteAt = new(@"\G\[\^(\d+)\]");
     /// <summary>
     /// The file name may not contain a slash, so only a picture placed directly under media/ is

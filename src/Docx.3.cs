@@ -109,6 +109,7 @@ internal static partial class Docx
             }
             List<Paragraph> paragraphs = note.Elements<Paragraph>().ToList();
             Paragraph first = paragraphs.FirstOrDefault() ?? note.AppendChild(new Paragraph());
+            if (paragraphs.Count == 0) paragraphs.Add(first);
             // The existing mark run is cloned before the paragraph is cleared, so its formatting
             // survives the rewrite.
             OpenXmlElement mark = first.Elements<Run>()

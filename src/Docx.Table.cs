@@ -11,8 +11,8 @@ internal static partial class Docx
   static Table NewTable(Block n)
   {
     // Short rows are padded with empty cells up to the widest row; a table whose rows are all
-    // empty still gets one column.
-    var cols = Math.Max(1, n.Rows.Max(r => r.Count));
+    // empty, or that has none, still gets one column.
+    var cols = Math.Max(1, n.Rows.Select(r => r.Count).DefaultIfEmpty(0).Max());
     var table = new Table(
       new TableProperties(
         new TableWidth { Type = TableWidthUnitValues.Auto, Width = "0" },

@@ -242,7 +242,7 @@ internal static class Xlsx
         22 => ShortDate + " h:mm",
         37 => "#,##0 ;(#,##0)", 38 => "#,##0 ;[Red](#,##0)",
         39 => "#,##0.00;(#,##0.00)", 40 => "#,##0.00;[Red](#,##0.00)",
-        45 => "mm:ss", 46 => "[h]:mm:ss", 47 => "mmss.0",
+        45 => "mm:ss", 46 => "[h]:mm:ss", 47 => "mm:ss.0",
         48 => "##0.0E+0",
         49 => "@",
         _ => null,
@@ -814,9 +814,9 @@ internal static class Xlsx
                 var format = page.Formatting.GetValueOrDefault(change)?.Format;
 
                 // The value is "f=..." here, because "f{" values were refused above. [2..] drops
-                // the prefix and the '='.
+                // the prefix and the '='; the formula's line breaks and tags are shown lined.
                 if (value[0] == 'f')
-                    SetFormula(cell, value[2..]);
+                    SetFormula(cell, Unlined(value[2..]));
                 else
                 {
                     var formatted = FormatOf(wb, cell);
@@ -1118,10 +1118,13 @@ internal static class Xlsx
         }
         finally
         {
-            // The copy is removed after a failure and after an unchanged run. After a move it no
-            // longer exists.
+            // The copy is removed after a failure and after an unchanged run, read-only mark and
+            // all. After a move it no longer exists.
             if (File.Exists(working))
+            {
+                File.SetAttributes(working, FileAttributes.Normal);
                 File.Delete(working);
+            }
         }
 
         // What goes back is the file as it is now, read again.

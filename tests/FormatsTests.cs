@@ -103,6 +103,34 @@ public sealed class FormatsTests : IDisposable
         Assert.Equal((edited, 2), ((string)saved["text"]!, saved["formatting"]!["looks"]!.AsArray().Count));
     }
 
+    // A picture inside a link, its paragraph edited; a table of no rows added.
+    [Fact]
+    public void Docx_edit_keeps_a_linked_picture_and_takes_an_empty_table()
+    {
+        var path = Path.Combine(_dir, "pic.docx");
+        using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            var image = main.AddImagePart(ImagePartType.Png);
+            image.FeedData(new MemoryStream(new byte[] { 0x89, 0x50, 0x4E, 0x47 }));
+            var picture = new Drawing("<w:drawing xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><wp:inline xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\"><wp:extent cx=\"9525\" cy=\"9525\"/><wp:docPr id=\"1\" name=\"p\"/>"
+                + "<a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:pic xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:blipFill>"
+                + $"<a:blip r:embed=\"{main.GetIdOfPart(image)}\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"/></pic:blipFill></pic:pic></a:graphicData></a:graphic></wp:inline></w:drawing>");
+            var link = main.AddHyperlinkRelationship(new Uri("https://example.com/"), true);
+            main.Document = new Document(new Body(P(new Hyperlink(new Run(picture)) { Id = link.Id }, new Run(new Text(" after") { Space = SpaceProcessingModeValues.Preserve }))));
+        }
+        var read = Read(path);
+        var edited = ((string)read["text"]!).Replace(" after", " later");
+        Assert.Matches(@"^\[!\[[^\]]+\]\(media/[^)]+\)\]\(https://example.com/\) later$", edited);
+        Assert.Equal(edited, (string)Write(path, Saved(read, edited + "\n\n|---|"))["text"]!);
+        using var d = WordprocessingDocument.Open(path, false);
+        var body = d.MainDocumentPart!.Document.Body!;
+        var kept = body.Descendants<Hyperlink>().Single();
+        Assert.Single(kept.Descendants<Drawing>());
+        Assert.Equal("https://example.com/", d.MainDocumentPart.HyperlinkRelationships.Single(r => r.Id == kept.Id).Uri.OriginalString);
+        Assert.Single(body.Elements<Table>());
+    }
+
     [Fact]
     public void Xlsx_reads_as_sheet_text_and_saves_a_title_like_cell()
     {
@@ -124,6 +152,9 @@ public sealed class FormatsTests : IDisposable
         Assert.Equal(("csv", ";", "## t.csv\n'## a\tb\t\n1,5\t2\t\n\t\t"), ((string)read["format"]!, (string)read["sep"]!, (string)read["text"]!));
         Write(path, Saved(read, "## t.csv\n'## a\tb\n1,5\t3"));
         Assert.Equal("## a;b\r\n1,5;3\r\n", System.IO.File.ReadAllText(path));
+        // Uneven records, a quoted field before a comma: no semicolon reads that.
+        read = Read(File("u.csv", Encoding.UTF8.GetBytes("\"name\",city,year\r\nAnn,Rome\r\n")));
+        Assert.Equal((",", "## u.csv\nname\tcity\tyear\t\nAnn\tRome\t\t\n\t\t\t"), ((string)read["sep"]!, (string)read["text"]!));
     }
 
     [Fact]
