@@ -203,7 +203,8 @@ public sealed partial class MainWindow : Form
 		} catch { }
 		// A removal notice for each drive a watch sits on, and only for those.
 		HashSet<char> disks = _watchers.Keys.Select(LetterOf).OfType<char>().ToHashSet();
-		foreach (char take in _disks.Keys.Where(letter => !disks.Contains(letter)).ToList()) SignOff(take);
+		// A leaving letter keeps its notice until the removal's outcome comes (DiskAsked).
+		foreach (char take in _disks.Keys.Where(letter => !disks.Contains(letter) && !_leaving.Contains(letter)).ToList()) SignOff(take);
 		foreach (char put in disks.Where(letter => !_disks.ContainsKey(letter))) SignUp(put);
 		// The flush timer runs only while something is watched.
 		if (_watchers.Count > 0) StartFlush(); else _flush?.Stop();
@@ -286,10 +287,10 @@ public sealed partial class MainWindow : Form
 	internal static string Require(JsonObject args, string name) => (string?)args[name] ?? throw new ArgumentException("Missing argument " + name);
 
 	/// <summary>
-	/// Trailing separators are trimmed so "C:\a\" gives "C:\". A root has no parent and returns
-	/// itself.
+	/// Trailing separators are trimmed so "C:\a\" gives "C:\". A root, kept whole, has no parent
+	/// and returns itself.
 	/// </summary>
-	private static string ParentOf(string path) => Directory.GetParent(path.TrimEnd('\\', '/'))?.FullName ?? path;
+	private static string ParentOf(string path) => Directory.GetParent(Path.GetPathRoot(path) == path ? path : path.TrimEnd('\\', '/'))?.FullName ?? path;
 
 	// The Downloads folder the shell itself shows — which can differ from %USERPROFILE%\Downloads.
 	private static string? DownloadsFolder() {
@@ -394,10 +395,10 @@ public sealed partial class MainWindow : Form
 			try { foreach (string unc in ScanNetwork()) found.Add(new JsonObject { ["path"] = unc }); } catch { }
 			// Results are applied on the window's thread, and the page is told to reload the
 			// network entry.
-			BeginInvoke(() => {
+			try { BeginInvoke(() => {
 				_netFound = found; _netAsked = DateTime.UtcNow; _netScanning = false;
 				Push(new JsonObject { ["event"] = "changed", ["paths"] = new JsonArray(NetworkPath) });
-			});
+			}); } catch { } // the window has closed meanwhile
 		}) { IsBackground = true };
 		worker.SetApartmentState(ApartmentState.STA);
 		worker.Start();

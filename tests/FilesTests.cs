@@ -77,6 +77,8 @@ public class FilesTests : IDisposable
         Assert.Equal("The file needs a name.", await Refused(page, "rename", new JsonObject { ["path"] = book, ["name"] = " " }));
         await Ok(page, "rename", new JsonObject { ["path"] = book, ["name"] = "sheet.xlsx" });
         Assert.True(File.Exists(Path.Combine(_dir, "sheet.xlsx")));
+        // The folder a renamed item stays in: a root is its own.
+        Assert.Equal("/", (string)Core.Call(null, "ParentOf", "/"));
     }
 
     [Fact]

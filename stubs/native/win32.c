@@ -137,7 +137,7 @@ static int why(int e)
     case ENOENT: case ENOTDIR: return 2;                /* not found */
     case EACCES: case EPERM: case EROFS: return 5;      /* access denied */
     case EBUSY: case ETXTBSY: return 32;                /* in use */
-    case EINVAL: return 116;                            /* renamed into its own subfolder */
+    case EINVAL: return 118;                            /* renamed into its own subfolder */
     case ENAMETOOLONG: return 129;
     case EEXIST: case ENOTEMPTY: case EISDIR: return 183;
     case ENOSPC: case EDQUOT: return 112;               /* ERROR_DISK_FULL */
@@ -276,7 +276,7 @@ static int transfer(char *src, const char *to, int move, int fresh)
     if (S_ISDIR(s.st_mode) && (real_src = realpath(src, NULL))) {
         size_t n = strlen(real_src);
         if ((real_to = realpath(to, NULL)) && !strncmp(real_to, real_src, n) && (!real_to[n] || real_to[n] == '/'))
-            r = 116;                                    /* into itself or its own subfolder */
+            r = 118;                                    /* into itself or its own subfolder */
         free(real_src), free(real_to);
         if (r) return r;
     }
