@@ -158,7 +158,7 @@ static partial class Docx
     static string ImageMark(string? name) => name == null ? "[image]" : $"![{name}](media/{name})";
 
     /// <summary>
-    /// Run content as Markdown dialect, by the walk of Docx.2.cs. Inside a cell or a code line no
+    /// Run content as Markdown dialect, by Walk and AppendRun. Inside a cell or a code line no
     /// emphasis marks are written; line breaks become '&lt;br&gt;', page breaks '&lt;page&gt;'.
     /// Each character of text is a unit (anything else one unit), and each child of a run that
     /// writes text adds its span.

@@ -1,4 +1,4 @@
-/* chat.js: the Chat panel, its Settings, and app.tools answering the AI's 25 tools (MainWindow.8.cs).
+/* chat.js: the Chat panel, its Settings, and app.tools answering the AI's 25 tools (MainWindow.McpTools.cs).
    A message carries <window> (the window context, or "unchanged"), <how-to-read> (only what differs
    from the defaults) and <said>, as the system prompt in MainWindow.cs describes. */
 'use strict';
