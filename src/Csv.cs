@@ -7,7 +7,7 @@ namespace lorneNix;
 /// <summary>The .csv table: read by RFC 4180, shown as one sheet, and written back the same way.</summary>
 internal static class Csv
 {
-    const int MaxRows = 1048576, MaxColumns = 16384;
+    const int MaxRows = Xlsx.ExcelRows, MaxColumns = Xlsx.ExcelColumns;
 
     static readonly Regex Number = new Regex(@"^[+-]?(?:[0-9]+(?:\.[0-9]*)?|\.[0-9]+)(?:[eE][+-]?[0-9]+)?$");
     static readonly Regex CommaNumber = new Regex(@"^[+-]?(?:[0-9]+(?:,[0-9]*)?|,[0-9]+)(?:[eE][+-]?[0-9]+)?$");
@@ -137,7 +137,7 @@ internal static class Csv
     /// with column widths and the cells that hold a number.</summary>
     static (string Text, JsonObject Formatting) Render(string name, List<List<string>> records, char sep)
     {
-        Regex grouped = sep == ';' ? CommaNumber : Number;
+        Regex number = sep == ';' ? CommaNumber : Number;
         int rows = records.FindLastIndex(r => r.Any(f => f.Length > 0)) + 1;
         int cols = records.Take(rows).Select(r => r.FindLastIndex(f => f.Length > 0) + 1).DefaultIfEmpty(0).Max();
         if (rows > MaxRows)
@@ -161,7 +161,7 @@ internal static class Csv
                 // apostrophe gets one more apostrophe, which a save takes off.
                 gridded[c] = (c == 0 && (text.StartsWith("## ", StringComparison.Ordinal) || text.StartsWith('\'')) ? "'" : "") + Xlsx.Lined(text);
                 widths[c] = Math.Max(widths[c], gridded[c].Length);
-                if (grouped.IsMatch(text))
+                if (number.IsMatch(text))
                 {
                     if (!numbers.TryGetValue(c + 1, out List<int>? numberRows))
                         numbers[c + 1] = numberRows = new List<int>();
@@ -197,7 +197,7 @@ internal static class Csv
             .TakeWhile(l => !l.StartsWith("## ", StringComparison.Ordinal))
             .Select(l => l.Split('\t').Select((f, c) => Xlsx.Unlined(c == 0 && f.StartsWith('\'') ? f.Substring(1) : f)).ToList())
             .ToList();
-        return new JsonObject { ["cells"] = new JsonArray(), ["formatting"] = Render(name, records, sep == ";" ? ';' : ',').Item2 };
+        return new JsonObject { ["cells"] = new JsonArray(), ["formatting"] = Render(name, records, sep == ";" ? ';' : ',').Formatting };
     }
 
     // --- saved from the table's own text ---
@@ -257,9 +257,9 @@ internal static class Csv
             }
             finally { if (File.Exists(working)) File.Delete(working); }
         }
-        (string saved, JsonObject doc, char? found) = Read(Formats.Decode(MainWindow.ReadShared(path)).Item1, file.Name);
+        (string saved, JsonObject formatting, char? found) = Read(Formats.Decode(MainWindow.ReadShared(path)).Text, file.Name);
         return new JsonObject {
             ["path"] = path, ["size"] = new FileInfo(path).Length, ["text"] = saved,
-            ["formatting"] = doc, ["sep"] = found?.ToString() };
+            ["formatting"] = formatting, ["sep"] = found?.ToString() };
     }
 }

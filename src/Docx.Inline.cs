@@ -339,7 +339,7 @@ static partial class Docx
             var run = (Run)kept.CloneNode(true);
             // Each copy gets ids above every id seen so far, since a document's drawing ids must
             // stay distinct.
-            foreach (var p in run.Descendants<DocProperties>()) p.Id = ++drawingId; // a page's items are numbered apart
+            foreach (var p in run.Descendants<DocProperties>()) p.Id = ++drawingId;
             return run;
         }
 
@@ -358,7 +358,7 @@ static partial class Docx
         public int Level;
         public bool Para => Kind != "table";
         public bool Numbered;
-        public string Kind = "p"; // p, q, code, h1..h6, ul, ol, f, table or br
+        public string Kind = "p"; // p, q, code, h, li or table
         public string Text = "";
         public List<List<string>> Rows = new(); // table: rows of cell texts
         /// <summary>Equal keys mean an unchanged block: kind, level, numbering and text (or every row).</summary>

@@ -14,11 +14,11 @@ static partial class Docx
   sealed partial class Look
   {
     /// <summary>The document's default paragraph style, which a quote or code style is never taken from.</summary>
-    Style defaultFor(string kind) => doc.MainDocumentPart?.StyleDefinitionsPart?.Styles?.Elements<Style>()
+    Style DefaultStyle(string kind) => doc.MainDocumentPart?.StyleDefinitionsPart?.Styles?.Elements<Style>()
       .FirstOrDefault(s => s.Type?.Value == StyleValues.Paragraph && s.Default?.Value == true);
 
     /// <summary>True when the candidate is missing or is that default style itself.</summary>
-    static bool sameAs(Style candidate, Style d, WordprocessingDocument doc) =>
+    static bool MissingOrDefault(Style candidate, Style d, WordprocessingDocument doc) =>
       candidate == null || (d != null && candidate.StyleId?.Value == d.StyleId?.Value);
 
     /// <summary>
@@ -29,12 +29,11 @@ static partial class Docx
       var name = kind == "q" ? "quote" : "source code";
       // A style named exactly "quote" or "source code" is preferred over other styles of the same
       // kind.
-      var styles = kindOf.Where(x => x.Value == kind && !sameAs(doc.MainDocumentPart.StyleDefinitionsPart?.Styles?.Elements<Style>().FirstOrDefault(s => s.StyleId == x.Key), defaultFor(kind), doc)).OrderBy(x => x.Key == name ? 0 : 1);
+      var styles = kindOf.Where(x => x.Value == kind && !MissingOrDefault(doc.MainDocumentPart.StyleDefinitionsPart?.Styles?.Elements<Style>().FirstOrDefault(s => s.StyleId == x.Key), DefaultStyle(kind), doc)).OrderBy(x => x.Key == name ? 0 : 1);
       var saved = styles.Select(x => x.Key).FirstOrDefault();
       if(saved != null) return saved;
       var id = kind == "q" ? "Quote" : "SourceCode";
-      var styles_ = StylesPart();
-      styles_.Append(kind == "q" ?
+      StylesPart().Append(kind == "q" ?
         new Style { Type = StyleValues.Paragraph, StyleId = id,
           StyleName = new StyleName { Val = "Quote" }, BasedOn = new BasedOn { Val = "Normal" }, NextParagraphStyle = new NextParagraphStyle { Val = "Normal" },
           PrimaryStyle = new PrimaryStyle(),
@@ -126,16 +125,16 @@ static partial class Docx
         {
           // The first directive that fully covers the span wins. A span with no covering directive
           // has its colour, underline, highlight and size cleared.
-          var x = want.FirstOrDefault(x => x["from"] != null && (int) x["from"]! <= from && (int) x["to"]! >= to);
+          var said = want.FirstOrDefault(x => x["from"] != null && (int) x["from"]! <= from && (int) x["to"]! >= to);
           var rpr = run.RunProperties ?? run.PrependChild(new RunProperties());
-          rpr.Color = x?["color"] is { } c ? new Color { Val = (string) c } : null;
+          rpr.Color = said?["color"] is { } c ? new Color { Val = (string) c } : null;
           // An existing underline is kept as it is, so its style survives. Only a new underline
           // gets Single.
-          rpr.Underline = x?["underline"] != null ? rpr.Underline ?? new Underline { Val = UnderlineValues.Single } : null;
-          rpr.Highlight = x?["highlight"] is { } hl ? new Highlight { Val = new HighlightColorValues((string) hl!) } : null;
+          rpr.Underline = said?["underline"] != null ? rpr.Underline ?? new Underline { Val = UnderlineValues.Single } : null;
+          rpr.Highlight = said?["highlight"] is { } hl ? new Highlight { Val = new HighlightColorValues((string) hl!) } : null;
           // This reverses the ratio stored by Looks. With normal 24, a size of 1.5 writes back as
           // 36.
-          rpr.FontSize = x?["size"] is { } s ? new FontSize { Val = ((int) Math.Round((double) s * normal)).ToString() } : null;
+          rpr.FontSize = said?["size"] is { } s ? new FontSize { Val = ((int) Math.Round((double) s * normal)).ToString() } : null;
           // An emptied properties element is removed, so no bare tag is left behind.
           if(!rpr.HasChildren) rpr.Remove();
         }

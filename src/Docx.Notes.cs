@@ -18,13 +18,11 @@ internal static partial class Docx
             {
                 return null;
             }
-            // `Item1` is true for a footnote and false for an endnote; `Item2` is the note's id in
-            // its part.
-            if (!entry.Item1)
+            if (!entry.Foot)
             {
-                return doc.MainDocumentPart.EndnotesPart?.Endnotes?.Elements<Endnote>().FirstOrDefault(f => f.Id?.Value == entry.Item2);
+                return doc.MainDocumentPart.EndnotesPart?.Endnotes?.Elements<Endnote>().FirstOrDefault(f => f.Id?.Value == entry.Id);
             }
-            return doc.MainDocumentPart.FootnotesPart?.Footnotes?.Elements<Footnote>().FirstOrDefault(f => f.Id?.Value == entry.Item2);
+            return doc.MainDocumentPart.FootnotesPart?.Footnotes?.Elements<Footnote>().FirstOrDefault(f => f.Id?.Value == entry.Id);
         }
 
         public IEnumerable<(int N, string Text)> NoteTexts()
@@ -119,7 +117,7 @@ internal static partial class Docx
             {
                 mark = new Run(
                     new RunProperties(new VerticalTextAlignment { Val = VerticalPositionValues.Superscript }),
-                    notes[n].Item1 ? new FootnoteReferenceMark() : new EndnoteReferenceMark());
+                    notes[n].Foot ? new FootnoteReferenceMark() : new EndnoteReferenceMark());
             }
             // Run properties come from the first run holding visible text, so the new words keep
             // the old text's look instead of the superscript mark's.

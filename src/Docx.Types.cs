@@ -6,7 +6,8 @@ namespace lorneNix;
 internal static partial class Docx
 {
     /// <summary>
-    /// One run of document content with its inline formatting flags and link target.
+    /// One piece of the edited text (text, a tab, a break, a picture or a note mark) with its inline
+    /// formatting flags and link target.
     /// </summary>
     private sealed record Piece(string Kind, string Text, bool Bold, bool Italic, bool Struck, string Link);
 }
@@ -28,19 +29,18 @@ internal static partial class Docx
 internal static partial class Docx
 {
     /// <summary>What Rewrite keeps of a paragraph around its new runs.</summary>
-    private sealed class bk
+    private sealed class KeptParts
     {
         public List<OpenXmlElement> first, last;
         public Queue<OpenXmlElement> images;
         public RunProperties[] looks;
-        public Func<int, RunProperties> rk;
 
         /// <summary>
         /// The children that write no text before the first and after the last one that does
         /// (bookmarks, a field's start and end), and a copy of each run whose picture has no name,
         /// in the order the walk meets them.
         /// </summary>
-        public void rl(Paragraph p)
+        public void Gather(Paragraph p)
         {
             var kids = p.ChildElements.Where(c => c is not ParagraphProperties).ToList();
             int a = kids.FindIndex(Writes), z = kids.FindLastIndex(Writes);
@@ -52,7 +52,7 @@ internal static partial class Docx
                     images.Enqueue(r.CloneNode(true));
         }
 
-        public RunProperties rm(int i) => looks != null && i >= 0 && i < looks.Length ? looks[i] : null;
+        public RunProperties LookAt(int i) => looks != null && i >= 0 && i < looks.Length ? looks[i] : null;
 
         /// <summary>Whether an element writes anything in Walk and AppendRun, at any depth.</summary>
         static bool Writes(OpenXmlElement e) => e switch

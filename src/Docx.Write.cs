@@ -22,7 +22,7 @@ internal static partial class Docx
       .Where(i => (int?)i["block"] == block).ToList();
     string Told(List<JsonObject> list) => string.Join("\n", list.Select(Look.Said).OrderBy(s => s, StringComparer.Ordinal));
     var (_, els, held) = Render(doc);
-    var shapes = new Look(doc);
+    var look = new Look(doc);
     var any = false;
     for (var i = 0; i < els.Count; i++)
     {
@@ -30,7 +30,7 @@ internal static partial class Docx
       // Looks are compared as sorted text so that order within a block does not count as a change.
       if (els[i] is Paragraph p && Told(want) != Told(Of(held, i)))
       {
-        shapes.SetLooks(p, want);
+        look.SetLooks(p, want);
         any = true;
       }
     }
@@ -57,19 +57,18 @@ internal static partial class Docx
 
   static Paragraph Rewrite(Paragraph p, Block n, Look look, OpenXmlElement? near)
   {
-    var of = new bk();
-    of.first = new List<OpenXmlElement>();
-    of.last = new List<OpenXmlElement>();
-    of.images = new Queue<OpenXmlElement>();
-    of.rl(p);
+    var kept = new KeptParts();
+    kept.first = new List<OpenXmlElement>();
+    kept.last = new List<OpenXmlElement>();
+    kept.images = new Queue<OpenXmlElement>();
+    kept.Gather(p);
     var code = n.Kind == "code";
-    var f = new List<(string, RunProperties)>();
-    Inline(p, false, f, look, code);
-    var first = f;
+    var units = new List<(string, RunProperties)>();
+    Inline(p, false, units, look, code);
     var spot = new List<(string, RunProperties)>();
     // An empty paragraph has no runs to copy formatting from, so a neighbour of the same kind
     // lends the formatting of its last run.
-    if (first.Count == 0 && near is Paragraph q && look.Classify(q).Kind == n.Kind)
+    if (units.Count == 0 && near is Paragraph q && look.Classify(q).Kind == n.Kind)
       Inline(q, false, spot, look, code);
     var ps = code ? Verbatim(n.Text) : Pieces(n.Text, false);
     var texts = ps.SelectMany(x => x.Kind == "t" ? x.Text.Select(c => c.ToString())
@@ -81,15 +80,15 @@ internal static partial class Docx
           "note" => "[^" + x.Text + "]",
           _ => ImageMark(x.Text == "" ? null : x.Text),
         } }).ToList();
-    of.looks = Changes.Kept(first.Select(u => u.Item1).ToList(), first.Select(u => u.Item2).ToList(),
+    kept.looks = Changes.Kept(units.Select(u => u.Item1).ToList(), units.Select(u => u.Item2).ToList(),
       texts, spot.Count > 0 ? spot[^1].Item2 : null);
     // Everything but the paragraph properties is cleared; the kept leading and trailing elements
     // and images were gathered before this.
     foreach (var x in p.ChildElements.Where(c => c is not ParagraphProperties).ToList()) x.Remove();
     look.Shape(p, n, near);
-    foreach (var x in of.first) p.AppendChild(x);
-    foreach (var x in RunsOf(ps, of.rk ??= of.rm, of.images, !code, look)) p.AppendChild(x);
-    foreach (var x in of.last) p.AppendChild(x);
+    foreach (var x in kept.first) p.AppendChild(x);
+    foreach (var x in RunsOf(ps, kept.LookAt, kept.images, !code, look)) p.AppendChild(x);
+    foreach (var x in kept.last) p.AppendChild(x);
     return p;
   }
 
@@ -133,8 +132,8 @@ internal static partial class Docx
       throw new InvalidOperationException("A table could not be matched to its text; nothing was written.");
     // A new row is cloned from the row before it, else from the table's first row.
     var model = rows.Count > 0 ? (TableRow)rows[0].CloneNode(true) : null;
-    var ol = old.Rows.Select(RowKey).ToList();
-    var nu = n.Rows.Select(RowKey).ToList();
+    var oldKeys = old.Rows.Select(RowKey).ToList();
+    var newKeys = n.Rows.Select(RowKey).ToList();
     OpenXmlElement? anchor = null;
     void Put(TableRow r)
     {
@@ -143,23 +142,23 @@ internal static partial class Docx
       else t.AppendChild(r);
       anchor = r;
     }
-    foreach (var (a, b) in Changes.Diff(ol, nu))
+    foreach (var (a, b) in Changes.Diff(oldKeys, newKeys))
     {
-      var lt = 0;
-      for (; lt < Math.Min(a.Count, b.Count); lt++)
+      var paired = 0;
+      for (; paired < Math.Min(a.Count, b.Count); paired++)
       {
-        var ro = rows[a[lt]];
-        if (ol[a[lt]] != nu[b[lt]]) SetRow(ro, n.Rows[b[lt]]);
-        anchor = ro;
+        var row = rows[a[paired]];
+        if (oldKeys[a[paired]] != newKeys[b[paired]]) SetRow(row, n.Rows[b[paired]]);
+        anchor = row;
       }
       // Surplus old rows in a changed run are removed; the kept ones were already rewritten in
       // place above.
-      for (var i = lt; i < a.Count; i++) rows[a[i]].Remove();
-      for (var i = lt; i < b.Count; i++)
+      for (var i = paired; i < a.Count; i++) rows[a[i]].Remove();
+      for (var i = paired; i < b.Count; i++)
       {
         // An added row copies the last placed row so it keeps that row's look; with no such row it
         // copies the first row, and an empty table gets a bare one-cell row.
-        var r = (TableRow)(anchor as TableRow ?? (OpenXmlElement?)model ?? new TableRow(new TableCell(new Paragraph()))).CloneNode(true);
+        var r = (TableRow)(anchor as TableRow ?? model ?? new TableRow(new TableCell(new Paragraph()))).CloneNode(true);
         // All cells are written here because the clone still holds another row's text.
         SetRow(r, n.Rows[b[i]], true);
         Put(r);
@@ -199,9 +198,8 @@ internal static partial class Docx
     // rebuilt paragraph.
     var pPr = ps.FirstOrDefault()?.ParagraphProperties;
     var rPr = ps.SelectMany(p => p.Descendants<Run>()).FirstOrDefault(r => r.Elements<Text>().Any())?.RunProperties;
-    var ps2 = Pieces(raw, true);
     var containers = new List<List<Piece>> { new() };
-    foreach (var piece in ps2)
+    foreach (var piece in Pieces(raw, true))
     {
       // Each line break starts a new paragraph in the cell, so "a<br>b" gives two paragraphs.
       if (piece.Kind == "br") containers.Add(new());

@@ -65,7 +65,7 @@ static partial class Docx
         // A document without a body renders as empty text with no sources.
         if (doc.MainDocumentPart?.Document?.Body is not { } body)
             return ("", sources, looks);
-        var notes = new Look(doc);
+        var look = new Look(doc);
         string? last = null; // to space blocks, and to know when items continue
         foreach (var el in body.ChildElements)
         {
@@ -73,18 +73,18 @@ static partial class Docx
             string mark;
             if (el is Paragraph para)
             {
-                var (kind, level, ordered, number) = notes.Classify(para);
+                var (kind, level, ordered, number) = look.Classify(para);
                 var spans = new List<(int First, int Last, OpenXmlElement Container)>();
-                var text = Inline(para, false, spans: spans, look: notes, code: kind == "code");
+                var text = Inline(para, false, spans: spans, look: look, code: kind == "code");
                 // Empty paragraphs are skipped and get no source entry. Parse likewise drops blank
                 // lines, which keeps the block count and the source count equal.
                 if (text.Trim().Length == 0) continue;
-                notes.Looks(looks, sources.Count, para, spans);
+                look.Looks(looks, sources.Count, para, spans);
                 mark = kind;
                 // Two spaces per level; Parse divides the indent by 2 to recover it. Level 2 gives
                 // four spaces.
                 var indent = new string(' ', level * 2);
-                var bullet = ordered ? $"{notes.Number(number, level)}. " : "- ";
+                var bullet = ordered ? $"{look.Number(number, level)}. " : "- ";
                 block = kind switch
                 {
                     "h" => [new string('#', level) + " " + text],
@@ -110,7 +110,7 @@ static partial class Docx
             last = mark;
         }
         // Notes are gathered while runs are rendered, so they can only be listed after the loop.
-        var notesOut = notes.NoteTexts().ToList(); // '[^n]' marks were gathered while rendering
+        var notesOut = look.NoteTexts().ToList(); // '[^n]' marks were gathered while rendering
         if (notesOut.Count > 0) lines.Add("");
         foreach (var (id, text) in notesOut) lines.Add($"[^{id}]: {text}");
         return (string.Join("\n", lines), sources, looks);
@@ -185,17 +185,17 @@ static partial class Docx
     /// <summary>One piece of text as Markdown: a backslash before characters that would read as marks, pipes too in cells; literal '&lt;br&gt;' and '&lt;page&gt;' are escaped so they cannot pass for the dialect's tokens.</summary>
     static string Escape(string s, bool cell)
     {
-        var outv = new StringBuilder(s.Length);
+        var escaped = new StringBuilder(s.Length);
         foreach (var ch in s)
         {
             // In cells only '|' is escaped among the structural characters; outside them '[' and
             // '~' are.
-            if (ch == '\\' || ch == '*' || (cell ? ch == '|' : ch == '[' || ch == '~')) outv.Append('\\');
-            outv.Append(ch);
+            if (ch == '\\' || ch == '*' || (cell ? ch == '|' : ch == '[' || ch == '~')) escaped.Append('\\');
+            escaped.Append(ch);
         }
         // '<' is not escaped per character, so the two tokens are escaped as whole strings after
         // the pass.
-        return outv.ToString().Replace("<br>", "\\<br>").Replace("<page>", "\\<page>");
+        return escaped.ToString().Replace("<br>", "\\<br>").Replace("<page>", "\\<page>");
     }
 
     /// <summary>A line that would read as a mark is escaped behind a backslash.</summary>
@@ -235,7 +235,7 @@ static partial class Docx
         static bool Single(string v, int k) =>
             k > 0 && k + 1 < v.Length && v[k] == ' ' && v[k - 1] != ' ' && v[k + 1] != ' ';
         // The search goes back from the room to find the latest single space that fits. The bound
-        // s.Length - 2 keeps a character after the space. If none fits, line 269 searches forward,
+        // s.Length - 2 keeps a character after the space. If none fits, the second loop searches forward,
         // so an overlong word stays whole.
         for (var k = Math.Min(room, s.Length - 2); k > 0; k--)
             if (Single(s, k)) return k;
@@ -301,9 +301,9 @@ static partial class Docx
             }
             else if (line == ">" || line.StartsWith("> "))
             {
-                var text2 = line.Length > 2 ? line[2..] : "";
-                if (last is not { Kind: "q" }) { last = new Block { Kind = "q", Text = text2 }; blocks.Add(last); }
-                else if (text2.Length > 0) last.Text += " " + text2;
+                var quoted = line.Length > 2 ? line[2..] : "";
+                if (last is not { Kind: "q" }) { last = new Block { Kind = "q", Text = quoted }; blocks.Add(last); }
+                else if (quoted.Length > 0) last.Text += " " + quoted;
             }
             else if (HeadingLine.Match(line) is { Success: true } h)
             {
@@ -364,7 +364,7 @@ static partial class Docx
         {
             var part = doc.AddMainDocumentPart();
             part.Document = new Document(new Body());
-            ((OpenXmlPartRootElement)part.Document).Save();
+            part.Document.Save();
         }
         return ms.ToArray();
     }
@@ -431,9 +431,9 @@ static partial class Docx
         var afterNotes = NotesOf(text);
         if (oldKeys.SequenceEqual(newKeys) && beforeNotes.SequenceEqual(afterNotes)) return false;
 
-        var notes = new Look(doc);
+        var look = new Look(doc);
         foreach (var (id, note) in afterNotes)
-            if (!notes.HasNote(id)) notes.NewNote(id, note);
+            if (!look.HasNote(id)) look.NewNote(id, note);
 
         var body = doc.MainDocumentPart!.Document!.Body!;
         OpenXmlElement? anchor = null;
@@ -455,21 +455,21 @@ static partial class Docx
             int n = 0;
             for (; n < Math.Min(oldR.Count, newR.Count); n++)
             {
-                var old = oldBits[oldR[n]]; var block2 = after[newR[n]];
-                if (old is Paragraph para && block2.Para) { Rewrite(para, block2, notes, anchor); anchor = para; }
-                else if (old is Table table && !block2.Para) { RewriteTable(table, olds[oldR[n]], block2); anchor = table; }
-                else { Drop(old); Place(Made(block2, notes, anchor)); }
+                var old = oldBits[oldR[n]]; var block = after[newR[n]];
+                if (old is Paragraph para && block.Para) { Rewrite(para, block, look, anchor); anchor = para; }
+                else if (old is Table table && !block.Para) { RewriteTable(table, olds[oldR[n]], block); anchor = table; }
+                else { Drop(old); Place(Made(block, look, anchor)); }
             }
             // Old blocks left over past the pairing are dropped, and new blocks past it are made
             // after the anchor.
             for (var k = n; k < oldR.Count; k++) Drop(oldBits[oldR[k]]);
-            for (var k = n; k < newR.Count; k++) Place(Made(after[newR[k]], notes, anchor));
+            for (var k = n; k < newR.Count; k++) Place(Made(after[newR[k]], look, anchor));
         }
         // Only notes present before and now changed are set; new ids were created above.
         foreach (var (id, note) in afterNotes)
             if (beforeNotes.TryGetValue(id, out var was) && was != note)
-                notes.SetNote(id, note);
-        notes.SweepNotes();
+                look.SetNote(id, note);
+        look.SweepNotes();
         doc.MainDocumentPart!.Document!.Save();
         return true;
 

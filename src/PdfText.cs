@@ -92,7 +92,7 @@ static class PdfText
             var f = (IFilter)filter;
             Marshal.ThrowExceptionForHR(f.Init(InitFlags, 0, 0, out _));
 
-            var pages = new List<string>();
+            var lines = new List<string>();
             while (true)
             {
                 var hr = f.GetChunk(out var chunk);
@@ -104,25 +104,25 @@ static class PdfText
                 // Value chunks carry properties, not body text, so only text chunks are read.
                 if ((chunk.flags & ChunkText) == 0) continue;
 
-                var page = new StringBuilder();
+                var chunkText = new StringBuilder();
                 do
                 {
                     // GetText overwrites the count with the chars it wrote, so it is reset to the
                     // buffer size on every call.
-                    uint cells = BufferChars;
-                    hr = f.GetText(ref cells, buf);
+                    uint chars = BufferChars;
+                    hr = f.GetText(ref chars, buf);
                     if (hr == NoMoreText || hr == NoText) break;
                     Marshal.ThrowExceptionForHR(hr);
-                    page.Append(Marshal.PtrToStringUni(buf, (int)cells));
+                    chunkText.Append(Marshal.PtrToStringUni(buf, (int)chars));
                 } while (hr != LastText);
 
-                var text = Plain.Replace(page.ToString(), m =>
+                var text = Plain.Replace(chunkText.ToString(), m =>
                     m.Groups[1].Success ? m.Value.Normalize(NormalizationForm.FormKC) : m.Value.Replace("ﬅ", "ſt"));
                 // Runs of whitespace, including line breaks, become one space, so each chunk ends
                 // up on a single line.
-                pages.Add(Regex.Replace(text, "\\s+", " ").Trim());
+                lines.Add(Regex.Replace(text, "\\s+", " ").Trim());
             }
-            return string.Join("\n", pages);
+            return string.Join("\n", lines);
         }
         finally
         {
