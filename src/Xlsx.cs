@@ -27,8 +27,8 @@ internal static class Xlsx
     private const string FormattingTitle = "## [formatting]";
     private const string MovesTitle = "## [moves]";
 
-    private static readonly string Dec = Local(14, ".");
-    private static readonly string Thou = Local(15, ",");
+    private static readonly string Dec = Local(LocaleDecimal, ".");
+    private static readonly string Thou = Local(LocaleThousand, ",");
 
     [DllImport("kernel32.dll", EntryPoint = "GetLocaleInfoEx", CharSet = CharSet.Unicode)]
     private static extern int GetLocaleInfoEx(string? locale, uint type,
@@ -45,7 +45,7 @@ internal static class Xlsx
 
     // The invariant culture with the system's own separators and names of
     // months, weekdays, AM and PM.
-    private static readonly System.Globalization.CultureInfo Here = MakeHere();
+    private static readonly System.Globalization.CultureInfo LocalCulture = MakeLocalCulture();
 
     /// <summary>
     /// Excel's codes write the month as m, where .NET uses M.
@@ -62,23 +62,23 @@ internal static class Xlsx
         MakeDateSpellings()
     {
         var day = Local(31, "M/d/yyyy");
-        string[] Day = [day, day.Replace("yyyy", "yy"), "yyyy-MM-dd"];
-        string[] Words = ["d-MMM-yy", "d-MMM-yyyy", "MMM d, yyyy"];
+        string[] numericDates = [day, day.Replace("yyyy", "yy"), "yyyy-MM-dd"];
+        string[] namedDates = ["d-MMM-yy", "d-MMM-yyyy", "MMM d, yyyy"];
         string[] times = ["H:mm", "H:mm:ss", "h:mm tt", "h:mm:ss tt"];
 
-        var none = DateTimeStyles.NoCurrentDateDefault;
+        var noCurrentDate = DateTimeStyles.NoCurrentDateDefault;
         // Every date spelling is joined with every time spelling, such as "d-MMM-yy h:mm tt".
-        var dates = Day.Concat(Words).SelectMany(date => times.Select(t => date + " " + t)).ToArray();
+        var dates = numericDates.Concat(namedDates).SelectMany(date => times.Select(t => date + " " + t)).ToArray();
         // The first spelling that parses decides the built-in format. Most groups use
         // NoCurrentDateDefault, so a time alone is read with no date. Day-month and month-year
         // spellings take the current year or the first day.
         return
         [
-            (Day, LocaleDecimal, none),
-            (Words, LocaleThousand, none),
-            (dates, 22, none),
-            (["h:mm tt"], 18, none), (["h:mm:ss tt"], 19, none),
-            (["H:mm"], 20, none), (["H:mm:ss"], 21, none),
+            (numericDates, 14, noCurrentDate),
+            (namedDates, 15, noCurrentDate),
+            (dates, 22, noCurrentDate),
+            (["h:mm tt"], 18, noCurrentDate), (["h:mm:ss tt"], 19, noCurrentDate),
+            (["H:mm"], 20, noCurrentDate), (["H:mm:ss"], 21, noCurrentDate),
             (
             [
                 Regex.Replace(day, "y+", "").Trim('/', '.', '-', ' '),
@@ -89,7 +89,7 @@ internal static class Xlsx
         ];
     }
 
-    private static CultureInfo MakeHere()
+    private static CultureInfo MakeLocalCulture()
     {
         // The system lists its day names Monday first, .NET Sunday first.
         string[] Names(uint first, int count) =>
@@ -108,22 +108,22 @@ internal static class Xlsx
         // A set of names is taken only when the system has every one of them.
         var m = h.DateTimeFormat;
         {
-            var me = Names(56, 12);
-            if (me.All(x => x.Length > 0))
-                m.MonthNames = m.MonthGenitiveNames = [.. me, ""];
+            var months = Names(56, 12);
+            if (months.All(x => x.Length > 0))
+                m.MonthNames = m.MonthGenitiveNames = [.. months, ""];
         }
         {
-            var ma = Names(68, 12);
-            if (ma.All(x => x.Length > 0))
-                m.AbbreviatedMonthNames = m.AbbreviatedMonthGenitiveNames = [.. ma, ""];
+            var shortMonths = Names(68, 12);
+            if (shortMonths.All(x => x.Length > 0))
+                m.AbbreviatedMonthNames = m.AbbreviatedMonthGenitiveNames = [.. shortMonths, ""];
         }
         {
-            var dw = Names(42, 7);
-            if (dw.All(x => x.Length > 0)) m.DayNames = FromSunday(dw);
+            var days = Names(42, 7);
+            if (days.All(x => x.Length > 0)) m.DayNames = FromSunday(days);
         }
         {
-            var da = Names(49, 7);
-            if (da.All(x => x.Length > 0)) m.AbbreviatedDayNames = FromSunday(da);
+            var shortDays = Names(49, 7);
+            if (shortDays.All(x => x.Length > 0)) m.AbbreviatedDayNames = FromSunday(shortDays);
         }
         m.AMDesignator = Local(40, "AM");
         m.PMDesignator = Local(41, "PM");
@@ -262,7 +262,7 @@ internal static class Xlsx
         try
         {
             var fmt = new NumberFormat(format);
-            return fmt.IsValid ? fmt.Format(v, Here, false) : General(v);
+            return fmt.IsValid ? fmt.Format(v, LocalCulture, false) : General(v);
         }
         catch (Exception)
         {
@@ -556,8 +556,8 @@ internal static class Xlsx
             var styles = wb.WorkbookStylesPart?.Stylesheet;
 
             foreach (var f in styles?.NumberingFormats?.Elements<Spreadsheet.NumberingFormat>() ?? [])
-                if (f.NumberFormatId?.Value is { } id2)
-                    codes[id2] = f.FormatCode?.Value ?? "";
+                if (f.NumberFormatId?.Value is { } id)
+                    codes[id] = f.FormatCode?.Value ?? "";
 
             var fonts = styles?.Fonts?.Elements<Spreadsheet.Font>().ToList() ?? [];
 
@@ -819,20 +819,20 @@ internal static class Xlsx
                     SetFormula(cell, Unlined(value[2..]));
                 else
                 {
-                    var formatted = FormatOf(wb, cell);
+                    var formatId = FormatOf(wb, cell);
                     // True only for a number already standing in a non-General, non-date format.
                     // Only then may SetValue retry with Bare, so "(1,234)" typed over a currency
                     // cell still reads as a number.
-                    var keepDates = cell.DataType is null && cell.CellValue is not null && formatted != 0 && !Dated(wb, cell);
+                    var formattedNumber = cell.DataType is null && cell.CellValue is not null && formatId != 0 && !Dated(wb, cell);
                     var percent = Percent(format is { } asked ? BuiltIn(asked) : CodeOf(wb, cell));
                     // [1..] drops the "v" prefix. Text is kept as text when the cell's format is
                     // "@" or the typed value led with an apostrophe.
-                    var (known, style) = SetValue(cell, Unescape(value[1..]), keepDates, CodeOf(wb, cell) == "@" || value.StartsWith("v'", StringComparison.Ordinal), percent);
-                    if (known != 0)
+                    var (builtin, code) = SetValue(cell, Unescape(value[1..]), formattedNumber, CodeOf(wb, cell) == "@" || value.StartsWith("v'", StringComparison.Ordinal), percent);
+                    if (builtin != 0)
                     {
                         // A typed value's own format, where the cell has none yet.
-                        if (formatted == 0)
-                            cell.StyleIndex = Restyled(wb, cell.StyleIndex?.Value ?? 0, style is null ? known : FormatId(wb, style, known), null, null);
+                        if (formatId == 0)
+                            cell.StyleIndex = Restyled(wb, cell.StyleIndex?.Value ?? 0, code is null ? builtin : FormatId(wb, code, builtin), null, null);
                     }
                 }
 
@@ -855,12 +855,11 @@ internal static class Xlsx
 
         if (recalculate)
         {
-            var calcOfChain = wb.CalculationChainPart;
+            var chain = wb.CalculationChainPart;
             // The calculation chain lists formula cells, which the edits may have changed. Excel
             // rebuilds it.
-            if (calcOfChain is not null)
-                ((OpenXmlPartContainer)wb).DeletePart(calcOfChain);
-
+            if (chain is not null)
+                wb.DeletePart(chain);
         }
 
         // Restyled and FormatId may have changed the stylesheet.
@@ -1364,7 +1363,7 @@ internal static class Xlsx
     /// as one, a truth value, or else text. Returns the built-in format the
     /// value was written in, and its code where it is a custom one.
     /// </summary>
-    private static (uint, string?) SetValue(Spreadsheet.Cell cell, string text, bool formatted, bool words, bool percent)
+    private static (uint, string?) SetValue(Spreadsheet.Cell cell, string text, bool formatted, bool asText, bool percent)
     {
         // Every earlier content is cleared first, so no value and inline string stand together.
         cell.CellFormula = null;
@@ -1382,7 +1381,7 @@ internal static class Xlsx
         }
 
         // A value read as typed wins. Bare is only the fallback for a formatted number cell.
-        if (!words && (Typed(text) ?? (formatted ? Typed(Bare(text)) : null)) is { } typed)
+        if (!asText && (Typed(text) ?? (formatted ? Typed(Bare(text)) : null)) is { } typed)
         {
             // A plain number typed into a percent format is a hundredth of itself.
             var value = percent && typed.Builtin is 0 or 3 or 4 ? typed.Value / 100 : typed.Value;
@@ -1392,7 +1391,7 @@ internal static class Xlsx
         }
 
         // TRUE and FALSE are read in any case, unless the value is kept as text.
-        if (!words && (text.Equals("TRUE", StringComparison.OrdinalIgnoreCase) || text.Equals("FALSE", StringComparison.OrdinalIgnoreCase)))
+        if (!asText && (text.Equals("TRUE", StringComparison.OrdinalIgnoreCase) || text.Equals("FALSE", StringComparison.OrdinalIgnoreCase)))
         {
             cell.DataType = Spreadsheet.CellValues.Boolean;
             cell.CellValue = new Spreadsheet.CellValue(text.Equals("TRUE", StringComparison.OrdinalIgnoreCase) ? "1" : "0");
@@ -2227,7 +2226,7 @@ internal static class Xlsx
         var s = text.Trim();
 
         foreach (var (formats, builtin, style) in DateSpellings)
-            if (DateTime.TryParseExact(s, formats, Here, style, out var date))
+            if (DateTime.TryParseExact(s, formats, LocalCulture, style, out var date))
             {
                 var serial = date.ToOADate();
 
