@@ -1,7 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using SystemDiag = System.Diagnostics;
+using System.Diagnostics;
 
 namespace lorneNix;
 
@@ -87,12 +87,12 @@ public sealed partial class MainWindow : Form
         // "a.ps1*100|b.ps1*200". Adding, removing or saving any tool changes it, and that is what
         // ends the cache.
         var stamp = string.Join("|", paths.Select(p => p + "*" + File.GetLastWriteTimeUtc(p).Ticks));
-        lock (ToolsRead)
+        lock (ToolsLock)
         {
             // The check and the refill both sit inside the lock, so two callers never start
             // PowerShell for the same stamp at once.
             if (stamp == _toolsStamp) return _toolsParsed!;
-            var startInfo = new SystemDiag.ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"),
                 RedirectStandardOutput = true,
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Form
             // end the script's own and say what the tools do instead.
             foreach (var a in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command", ParseTools }) startInfo.ArgumentList.Add(a);
             startInfo.Environment["CE_TOOLS"] = string.Join("|", paths);
-            using var p = SystemDiag.Process.Start(startInfo)!;
+            using var p = Process.Start(startInfo)!;
             var text = p.StandardOutput.ReadToEnd(); // before WaitForExit, so a full pipe cannot stall it
             p.WaitForExit();
             // With no tools the output is never parsed, so an empty folder still gives an empty
@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Form
                             AESKeySize = aes ? 256 : 0,
                             DateTime = File.GetLastWriteTime(file)
                         });
-                    var into = opened ?? (Stream)locked!;
+                    var into = opened ?? locked!;
                     var buffer = new byte[81920];
                     int n;
                     while ((n = source.Read(buffer, 0, buffer.Length)) > 0)
@@ -468,7 +468,7 @@ public sealed partial class MainWindow : Form
         }
 
         bool stopped = false, cancelled = false;
-        var clock = SystemDiag.Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         // An explicit stack, so nothing recurses, and a flat find takes only the first folder.
         var stack = new Stack<string>();
         stack.Push(under);
@@ -485,7 +485,7 @@ public sealed partial class MainWindow : Form
             {
                 // The clock is checked once per item, so a slow content read can carry a find a
                 // little past ten seconds.
-                if (clock.Elapsed.TotalSeconds > 10) { stopped = true; break; } // ten seconds is enough: the find says it stopped short
+                if (clock.Elapsed.TotalSeconds > FIND_SECONDS) { stopped = true; break; } // ten seconds is enough: the find says it stopped short
                 if (stop.IsCancellationRequested) { stopped = cancelled = true; break; } // the person asked
                 var isDir = (item.Attributes & FileAttributes.Directory) != 0;
                 // A link is a match to itself but never walked into: a linked

@@ -18,7 +18,7 @@ namespace lorneNix;
 public sealed partial class MainWindow : Form
 {
     // Same size, same bytes. Size first, and hash only what survives that.
-    static JsonNode Duplicates(List<FileInfo> pool, System.Diagnostics.Stopwatch clock,
+    static JsonNode Duplicates(List<FileInfo> pool, Stopwatch clock,
                                bool stopped, int cloud, CancellationToken stop)
     {
         var groups = new JsonArray();
@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Form
         long waste = 0;
         bool hashStopped = false;
 
-        var started = System.Diagnostics.Stopwatch.StartNew();
+        var started = Stopwatch.StartNew();
 
         // Empty files and unique sizes never reach the hash. The largest sizes go first, so the
         // time budget is spent where the waste is biggest.
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Form
                 // The ten-second budget counts from the start of this call. A group cut short
                 // still has its partial hashes checked below, so it can yield a smaller duplicate
                 // set.
-                if (started.Elapsed.TotalSeconds > 10 || stop.IsCancellationRequested)
+                if (started.Elapsed.TotalSeconds > FIND_SECONDS || stop.IsCancellationRequested)
                 {
                     hashStopped = true; break;
                 }
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Form
         bool deep = (bool?)args["deep"] == true;
         bool content = (bool?)args["content"] == true;
 
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         bool stopped = false;
 
         // What is really in the folder keeps the same name however the system sorts it.
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Form
                     // The clock and the stopped flag are shared by both walks. A left walk that
                     // runs out of time leaves the right one empty, so everything on the left then
                     // shows as left-only.
-                    if (clock.Elapsed.TotalSeconds > 10) { stopped = true; break; }
+                    if (clock.Elapsed.TotalSeconds > FIND_SECONDS) { stopped = true; break; }
                     var rel = Path.GetRelativePath(root, entry.FullName);
                     map[rel] = entry;
                     bool isDir = (entry.Attributes & FileAttributes.Directory) != 0;
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Form
     }
 
     // The same unpack, behind a password - on a stream .NET's own zip will not open.
-    static string? Unlock(string zip, string to, string password, Func<string, bool>? wanted,
+    static string? UnpackLocked(string zip, string to, string password, Func<string, bool>? wanted,
                           CancellationToken stop, Action<double> told)
     {
         // The trailing separator makes the prefix test below match whole folder names. Without it,
@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Form
     {
         var zip = Require(args, "zip");
         var to = Require(args, "to");
-        var sub = (string?)args["root"];
+        var root = (string?)args["root"];
         string? password = (string?)args["password"];
         // Without "entries", wanted stays null and everything is unpacked. Null and empty names in
         // the list are dropped.
@@ -389,16 +389,16 @@ public sealed partial class MainWindow : Form
         {
             // A wanted name matches itself or anything under it as a folder. For example, "docs"
             // matches "docs/a.txt" but not "docsx".
-            bool part(string p) => wanted is null
+            bool IsWanted(string p) => wanted is null
                 || wanted.Any(w => p.Equals(w, StringComparison.OrdinalIgnoreCase)
                                    || p.StartsWith(w + "/", StringComparison.OrdinalIgnoreCase));
             // Password first - a wrong word should not be unpacked through.
-            var why = password != null ? Unlock(zip, to, password, wanted == null ? null : part, stop, told)
-                    : Unpack(zip, to, wanted == null ? null : part, stop, told);
+            var why = password != null ? UnpackLocked(zip, to, password, wanted == null ? null : IsWanted, stop, told)
+                    : Unpack(zip, to, wanted == null ? null : IsWanted, stop, told);
             if (why != null) return why;
 
             // Flattening applies only to a full unpack. A partial or rooted one keeps its layout.
-            if (wanted != null || sub != null) return null;
+            if (wanted != null || root != null) return null;
 
             var top = Directory.GetFileSystemEntries(to);
             if (top.Length == 1 && Directory.Exists(top[0]))
@@ -469,10 +469,10 @@ public sealed partial class MainWindow : Form
         var op = new SHFILEOPSTRUCT
         {
             hwnd = owner,
-            wFunc = (uint)(move ? 1 : 2),                       // FO_MOVE : FO_COPY
+            wFunc = move ? FO_MOVE : FO_COPY,
             pFrom = string.Join("\0", paths) + "\0\0",
             pTo = to + "\0\0",
-            fFlags = (ushort)(0x240 | (fresh ? 8 : 0))          // FOF_ALLOWUNDO | FOF_NOCONFIRMMKDIR, FOF_RENAMEONCOLLISION
+            fFlags = (ushort)(FOF_ALLOWUNDO | FOF_NOCONFIRMMKDIR | (fresh ? FOF_RENAMEONCOLLISION : 0))
         };
         int r = SHFileOperation(ref op);
         // A cancel can come back as 0 with the aborted flag set.
@@ -500,9 +500,9 @@ public sealed partial class MainWindow : Form
         var op = new SHFILEOPSTRUCT
         {
             hwnd = owner,
-            wFunc = 3,                                          // FO_DELETE
+            wFunc = FO_DELETE,
             pFrom = string.Join("\0", paths) + "\0\0",
-            fFlags = 0x40                                       // FOF_ALLOWUNDO
+            fFlags = FOF_ALLOWUNDO
         };
         int r = SHFileOperation(ref op);
         if (op.fAnyOperationsAborted || r == ERROR_CANCELLED) return "stopped";

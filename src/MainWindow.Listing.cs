@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Form
         var entries = new JsonArray();
         var container = new NETRESOURCE
         {
-            dwScope = 2, dwType = 1, dwDisplayType = 0, dwUsage = 2,
+            dwScope = RESOURCE_GLOBALNET, dwType = RESOURCETYPE_DISK, dwDisplayType = 0, dwUsage = RESOURCEUSAGE_CONTAINER,
             lpRemoteName = root,
         };
         IntPtr netBuf = Marshal.AllocHGlobal(Marshal.SizeOf(container));
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Form
             Marshal.StructureToPtr(container, netBuf, false);
             // If opening fails, the exception leaves before the read buffer is allocated. Only the
             // outer finally runs then, and it frees the request block.
-            int err = WNetOpenEnum(2, 1, 0, netBuf, out enumHandle);
+            int err = WNetOpenEnum(RESOURCE_GLOBALNET, RESOURCETYPE_DISK, 0, netBuf, out enumHandle);
             if (err != 0)
                 throw new DirectoryNotFoundException(
                     $"No answer from {root}");
@@ -141,11 +141,11 @@ public sealed partial class MainWindow : Form
     {
         // The connection lookup takes the drive as Z: without the trailing backslash that
         // DriveInfo gives.
-        string who = drive.TrimEnd('\\');
+        string local = drive.TrimEnd('\\');
         int length = 512;
         var sb = new StringBuilder(length);
         // On any error the drive reports no share instead of a partial name.
-        if (WNetGetConnection(who, sb, ref length) != 0) return null;
+        if (WNetGetConnection(local, sb, ref length) != 0) return null;
         return sb.ToString();
     }
 
@@ -245,8 +245,8 @@ public sealed partial class MainWindow : Form
             ["machines"] = machines,
             ["mapped"] = mapped,
             ["searching"] = _netScanning,
-            ["asked"] = _netAsked == DateTime.MinValue
-                ? "" : _netAsked.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
+            ["asked"] = _netScanned == DateTime.MinValue
+                ? "" : _netScanned.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),
             ["here"] = Environment.MachineName,
             ["domain"] = Environment.UserDomainName,
         };
@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Form
         catch (Exception) { }
         return new JsonObject
         {
-            ["kind"] = NetworkKind, ["path"] = $@"\\{machine}",
+            ["kind"] = MachineKind, ["path"] = $@"\\{machine}",
             ["name"] = machine, ["shares"] = shares, ["answered"] = answered,
             ["mapped"] = mapped, ["addresses"] = addresses,
         };

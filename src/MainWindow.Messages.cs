@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Form
 
         // Navigates only after the look script is registered, so it runs before the page's own
         // scripts.
-        core.Navigate("https://app.local/index.html");
+        core.Navigate($"https://{HostName}/index.html");
     }
 
     // The page applies these before it first paints.
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Form
             return;
         }
 
-        // Login, register, the vault, formals, members: web round trips and key derivations.
+        // The online account (connect, PCs, recovery codes, shares): web round trips, each signed.
         if (op.StartsWith("online-", StringComparison.Ordinal)) { _ = OffThreadAsync(id, () => Online.Run(op, args, StateDir)); return; }
 
         // The spreadsheet page recalculates through its own engine and sends back the figures.
@@ -373,7 +373,7 @@ public sealed partial class MainWindow : Form
     private void AskAIVersion()
     {
         // Only one probe at a time; a second call while probing returns at once.
-        if (Interlocked.Exchange(ref _asking, 1) == 1) return;    // already looking
+        if (Interlocked.Exchange(ref _probingVersions, 1) == 1) return;    // already looking
         Task.Run(() =>
         {
             try
@@ -393,7 +393,7 @@ public sealed partial class MainWindow : Form
                 BeginInvoke(() => Push(new JsonObject { ["event"] = "ai-version", ["ais"] = ais.DeepClone() }));
             }
             catch (Exception) { }
-            finally { _asking = 0; }
+            finally { _probingVersions = 0; }
         });
     }
 
@@ -448,7 +448,7 @@ public sealed partial class MainWindow : Form
     {
         // One lock so that two callers cannot both find the folder missing and copy the seed
         // twice.
-        lock (ToolsRead)
+        lock (ToolsLock)
         {
             var folder = ToolsFolder;
             // An existing folder is never re-seeded, so the person's changes and deletions stay.

@@ -96,9 +96,8 @@ public sealed partial class MainWindow : Form
 	// to look again at the drives and at whatever it shows on that letter.
 	private void DiskCameOrWent(long what, nint about)
 	{
-		const long Arrived = 0x8000, Removed = 0x8004;
-		if (what is not (Arrived or Removed) || about == IntPtr.Zero) return;
-		if (Marshal.ReadInt32(about, 4) != 2) return; // only volumes
+		if (what is not (DBT_DEVICEARRIVAL or DBT_DEVICEREMOVECOMPLETE) || about == IntPtr.Zero) return;
+		if (Marshal.ReadInt32(about, 4) != DBT_DEVTYP_VOLUME) return;
 		int units = Marshal.ReadInt32(about, 12);
 		// The drive list is always refreshed, since a drive appearing or vanishing changes it even
 		// when nothing shown is on it.
@@ -117,7 +116,7 @@ public sealed partial class MainWindow : Form
 	{
 		var disk = CreateFile($@"{letter}:\", 0x80u, 7, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero);
 		var filter = new DevBroadcastHandle {
-			Size = Marshal.SizeOf<DevBroadcastHandle>(), DeviceType = 6, Handle = disk.DangerousGetHandle() };
+			Size = Marshal.SizeOf<DevBroadcastHandle>(), DeviceType = DBT_DEVTYP_HANDLE, Handle = disk.DangerousGetHandle() };
 		// Registration is attempted only with a valid handle. On failure the handle is closed and
 		// the letter stays unwatched.
 		nint note = disk.IsInvalid ? IntPtr.Zero : RegisterDeviceNotification(Handle, ref filter, 0);
@@ -137,20 +136,19 @@ public sealed partial class MainWindow : Form
 	// is gone, or the removal was refused, take the notice back, and watch again if it stays.
 	private void DiskAsked(long what, nint about)
 	{
-		const long QueryRemove = 0x8001, QueryRemoveFailed = 0x8002, RemoveComplete = 0x8004;
-		if (about == IntPtr.Zero || Marshal.ReadInt32(about, 4) != 6) return;
-		nint sign = Marshal.PtrToStructure<DevBroadcastHandle>(about).Notify;
+		if (about == IntPtr.Zero || Marshal.ReadInt32(about, 4) != DBT_DEVTYP_HANDLE) return;
+		nint note = Marshal.PtrToStructure<DevBroadcastHandle>(about).Notify;
 		// No matching notice yields the default char 0, which no drive letter can be.
-		char letter = _disks.FirstOrDefault(d => d.Value.Note == sign).Key;
+		char letter = _disks.FirstOrDefault(d => d.Value.Note == note).Key;
 		if (letter == 0) return;
 		switch (what) {
 			// Rewatch runs first so no watcher still holds the leaving letter, and only then is
 			// the volume handle closed. The notice itself is kept, so the later failed or complete
 			// message still matches it.
-			case QueryRemove: _leaving.Add(letter); Rewatch(); _disks[letter].Disk.Dispose(); break;
+			case DBT_DEVICEQUERYREMOVE: _leaving.Add(letter); Rewatch(); _disks[letter].Disk.Dispose(); break;
 			// Either outcome ends this notice. A refused removal leaves the drive in place, so
 			// Rewatch, with the letter no longer leaving, watches it and signs it up again.
-			case QueryRemoveFailed or RemoveComplete: _leaving.Remove(letter); SignOff(letter); if (what == QueryRemoveFailed) Rewatch(); break;
+			case DBT_DEVICEQUERYREMOVEFAILED or DBT_DEVICEREMOVECOMPLETE: _leaving.Remove(letter); SignOff(letter); if (what == DBT_DEVICEQUERYREMOVEFAILED) Rewatch(); break;
 		}
 	}
 
@@ -369,7 +367,7 @@ public sealed partial class MainWindow : Form
 			if (seen.Add(unc)) rows.Add(Row(unc, unc, $"<MAPPED {letter}>"));
 		foreach (var n in _netFound!)
 			if (n is JsonObject o && (string?)o["path"] is string path && path.Length > 0 && seen.Add(path))
-				rows.Add(Row(path, path, $"<{NetworkKind.ToUpperInvariant()}>"));
+				rows.Add(Row(path, path, $"<{MachineKind.ToUpperInvariant()}>"));
 		ScanIfStale();
 		return new JsonObject { ["path"] = NetworkPath, ["label"] = "Network", ["entries"] = rows,
 			["denied"] = false, ["searching"] = _netScanning };
@@ -382,7 +380,7 @@ public sealed partial class MainWindow : Form
 	{
 		// A list older than 30 s is rescanned. The scanning flag keeps a second scan from starting
 		// while one runs.
-		if ((DateTime.UtcNow - _netAsked).TotalSeconds > 30 && !_netScanning) StartNetworkScan();
+		if ((DateTime.UtcNow - _netScanned).TotalSeconds > 30 && !_netScanning) StartNetworkScan();
 	}
 
 	private void StartNetworkScan()
@@ -396,7 +394,7 @@ public sealed partial class MainWindow : Form
 			// Results are applied on the window's thread, and the page is told to reload the
 			// network entry.
 			try { BeginInvoke(() => {
-				_netFound = found; _netAsked = DateTime.UtcNow; _netScanning = false;
+				_netFound = found; _netScanned = DateTime.UtcNow; _netScanning = false;
 				Push(new JsonObject { ["event"] = "changed", ["paths"] = new JsonArray(NetworkPath) });
 			}); } catch { } // the window has closed meanwhile
 		}) { IsBackground = true };
@@ -408,14 +406,14 @@ public sealed partial class MainWindow : Form
 	// and following containers, then add what the shell's own network listing shows.
 	private static List<string> ScanNetwork()
 	{
-		var out_ = new List<string>();
+		var machines = new List<string>();
 		void Walk(NETRESOURCE? at, int depth) {
 			// Depths 0 to 2 are walked, three levels at most, and the walk stops once the machine
 			// count passes FIND_MOST.
-			if (depth > 2 || out_.Count > FIND_MOST) return;
+			if (depth > 2 || machines.Count > FIND_MOST) return;
 			nint h;
 			int rc = at is { } parent ? OpenNetworkEnum(parent, out h)
-				: WNetOpenEnum(2, 1, 0, IntPtr.Zero, out h); // the whole network, connectable resources
+				: WNetOpenEnum(RESOURCE_GLOBALNET, RESOURCETYPE_DISK, 0, IntPtr.Zero, out h); // the whole network, connectable resources
 			if (rc != 0) return;                            // refused, or nothing down there at all
 			try {
 				nint buf = Marshal.AllocHGlobal(BufferBytes);
@@ -434,9 +432,9 @@ public sealed partial class MainWindow : Form
 							if (!string.IsNullOrEmpty(remote) && remote.StartsWith(@"\\", StringComparison.Ordinal)
 								&& !remote[2..].Contains('\\')) {
 								// A machine, kept once however many providers report it.
-								if (!out_.Contains(remote, StringComparer.OrdinalIgnoreCase)) out_.Add(remote);
+								if (!machines.Contains(remote, StringComparer.OrdinalIgnoreCase)) machines.Add(remote);
 							}
-							else if (item.dwUsage == 2)                 // a container: look inside
+							else if (item.dwUsage == RESOURCEUSAGE_CONTAINER)                 // a container: look inside
 								Walk(item, depth + 1);
 						}
 					}
@@ -445,7 +443,7 @@ public sealed partial class MainWindow : Form
 			} finally { WNetCloseEnum(h); }
 		}
 		Walk(null, 0);
-		WalkShell(out_);                                   // the explorer's own network listing
-		return out_;
+		WalkShell(machines);                                   // the explorer's own network listing
+		return machines;
 	}
 }

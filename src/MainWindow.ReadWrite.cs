@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Form
             byte[] hdr = Bytes(stream, 0, wide ? 64 : 52);
             // Fields before the entry point are the same size in both classes; from the entry
             // point on they widen, so the offsets split here, 28/32 and 32/40.
-            long phoff = (long)Whole(hdr, 28, 32), shoff = (long)Whole(hdr, 32, 40);
+            long phoff = (long)ClassWord(hdr, 28, 32), shoff = (long)ClassWord(hdr, 32, 40);
             int phentsize = (int)U(hdr, wide ? 54 : 42, 2), phnum = (int)U(hdr, wide ? 56 : 44, 2);
             int shentsize = (int)U(hdr, wide ? 58 : 46, 2), shnum = (int)U(hdr, wide ? 60 : 48, 2), shstr = (int)U(hdr, wide ? 62 : 50, 2);
 
@@ -50,13 +50,13 @@ public sealed partial class MainWindow : Form
                 byte[][] headers = Enumerable.Range(0, shnum).Select(i => Section(i)).ToArray();
                 // The section-name table is read through the header that shstr indexes; the check
                 // above keeps that index inside the header array.
-                byte[] names = Bytes(stream, (long)Whole(headers[shstr], 16, 24), (int)Whole(headers[shstr], 20, 32));
+                byte[] names = Bytes(stream, (long)ClassWord(headers[shstr], 16, 24), (int)ClassWord(headers[shstr], 20, 32));
                 foreach (byte[] h in headers)
                 {
-                    ulong flags = Whole(h, 8, 8);
+                    ulong flags = ClassWord(h, 8, 8);
                     if ((flags & 2) == 0) continue;               // SHF_ALLOC: into memory
                     bool nobits = U(h, 4, 4) == 8;                // SHT_NOBITS: bss fills zeroes
-                    ulong vma = Whole(h, 12, 16), offset = Whole(h, 16, 24), size = Whole(h, 20, 32);
+                    ulong vma = ClassWord(h, 12, 16), offset = ClassWord(h, 16, 24), size = ClassWord(h, 20, 32);
                     int name = (int)U(h, 0, 4);
                     long? lma = null;
                     // NOBITS sections have no bytes in the file, so they get no load address.
@@ -65,8 +65,8 @@ public sealed partial class MainWindow : Form
                     // section at file offset 0x1200 in an entry starting at offset 0x1000 with
                     // address 0x8000 loads at 0x8200.
                     if (!nobits)
-                        foreach (var (addr, off, len) in segments)
-                            if (offset >= addr && offset + size <= addr + len) { lma = (long)(off + offset - addr); break; }
+                        foreach (var (segOffset, segLma, segSize) in segments)
+                            if (offset >= segOffset && offset + size <= segOffset + segSize) { lma = (long)(segLma + offset - segOffset); break; }
                     // A name with no terminating zero runs to the end of the table.
                     int end = Array.IndexOf(names, (byte)0, name);
                     sections.Add(new JsonObject { ["name"] = Encoding.ASCII.GetString(names, name, (end < 0 ? names.Length : end) - name), ["vma"] = (long)vma, ["lma"] = lma,
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Form
             }
 
             result["bits"] = wide ? 64 : 32; result["endian"] = big ? "big" : "little";
-            result["machine"] = (int)U(hdr, 18, 2); result["entry"] = (long)Whole(hdr, 24, 24); result["sections"] = sections;
+            result["machine"] = (int)U(hdr, 18, 2); result["entry"] = (long)ClassWord(hdr, 24, 24); result["sections"] = sections;
             // The header facts and sections are filled in before the size check, so an oversized
             // file still reports them but carries no segment data.
             if (segments.Sum(l => (long)l.size) > ReadCap) { result["kind"] = "too-big"; return result; }
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Form
                 return value;
             }
 
-            ulong Whole(byte[] b, int o32, int o64) => wide ? U(b, o64, 8) : U(b, o32, 4);
+            ulong ClassWord(byte[] b, int o32, int o64) => wide ? U(b, o64, 8) : U(b, o32, 4);
 
             static byte[] Bytes(Stream s, long offset, int count)
             {
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Form
     /// <summary>The bytes a text means once written; UTF-8, or the page it announced.</summary>
     internal static byte[] Encoded(string name, string text, bool bom, int? ansi)
     {
-        try { return ansi is { } read ? AnsiPage(read).GetBytes(text) : Utf8(text, bom); }
+        try { return ansi is { } page ? AnsiPage(page).GetBytes(text) : Utf8(text, bom); }
         catch (EncoderFallbackException lost)
         {
             // CharUnknown is zero when the character that cannot be encoded is a surrogate pair,
@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Form
         return new() { ["path"] = path, ["size"] = file.Length };
     }
 
-    private static readonly Color Air = Color.FromArgb(0x00, 0x00, 0x26);
+    private static readonly Color PageBackground = Color.FromArgb(0x00, 0x00, 0x26);
 
     internal static readonly JsonSerializerOptions Readable = new() { WriteIndented = true };
 
@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Form
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
     }.Concat(HomeFolders()), p => !string.IsNullOrEmpty(p)).Select(p => p.TrimEnd('\\')), StringComparer.OrdinalIgnoreCase);
 
-    private static readonly object ToolsRead = new();
+    private static readonly object ToolsLock = new();
     private static JsonArray _toolsParsed = [];
 
     /// <summary>
@@ -283,9 +283,9 @@ public sealed partial class MainWindow : Form
         int size = Marshal.SizeOf<NETRESOURCE>();
         // The structure is copied into unmanaged memory for the call and freed afterwards, whether
         // the call succeeds or throws.
-        nint want = Marshal.AllocHGlobal(size);
-        try { Marshal.StructureToPtr(at, want, false); return WNetOpenEnum(2, 1, 0, want, out handle); }
-        finally { Marshal.FreeHGlobal(want); }
+        nint buffer = Marshal.AllocHGlobal(size);
+        try { Marshal.StructureToPtr(at, buffer, false); return WNetOpenEnum(RESOURCE_GLOBALNET, RESOURCETYPE_DISK, 0, buffer, out handle); }
+        finally { Marshal.FreeHGlobal(buffer); }
     }
 
     private sealed class ZipLimitReached : Exception;

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Form
   /// <summary>
   /// This starts as the first provider in AIs.All until the saved state says otherwise.
   /// </summary>
-  private string _aiKind = AIs.All[0].Id;                         // provider id, or "off"; kept in the window's own state
+  private string _aiKind = AIs.All[0].Id;                         // provider id
   /// <summary>
   /// The process id in the name keeps two running windows from sharing one config file. The file is
   /// deleted when this window closes.
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Form
   private const int RESOURCETYPE_DISK = 1;
   private const int RESOURCEUSAGE_CONTAINER = 2;
   private const int BufferBytes = 65536;
-  private const string NetworkKind = "machine";                 // a place a path cannot name: shares are found, never parsed out
+  private const string MachineKind = "machine";                 // a place a path cannot name: shares are found, never parsed out
   private bool _netScanning;
   [DllImport("mpr.dll", CharSet = CharSet.Auto)]                  // the name an address can use for a share - by path or by letter
   private static extern int WNetGetConnection(string lpLocalName, StringBuilder lpRemoteName, ref int lpnLength);
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Form
   /// <summary>
   /// MinValue means the network has never been scanned, so the first ask always scans.
   /// </summary>
-  private DateTime _netAsked = DateTime.MinValue;
+  private DateTime _netScanned = DateTime.MinValue;
 
   /// <summary>True Explorer dialogs - copy and move with its own bar, overwrite and naming by Explorer's own rules - for asking before things change; deletion to the Recycle Bin, best effort without.</summary>
   [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
@@ -274,10 +274,10 @@ public sealed partial class MainWindow : Form
     // The bounds are set while the form still has no handle, so the first layout already uses the
     // final size.
     RestorePlace();                 // before anything is shown; the first paint knows the size it will have
-    BackColor = Air;                // the colour the window has in the gaps before the page loads
+    BackColor = PageBackground;                // the colour the window has in the gaps before the page loads
 
     _web.Dock = DockStyle.Fill;
-    _web.DefaultBackgroundColor = Air;
+    _web.DefaultBackgroundColor = PageBackground;
     Controls.Add(_web);             // the web surface is the whole window; there is no form of our own
 
     AskAIVersion();
@@ -306,7 +306,7 @@ public sealed partial class MainWindow : Form
   {
     base.OnHandleCreated(e);
     int on = 1;
-    int bar = Colorref(Air);
+    int bar = Colorref(PageBackground);
     int letters = Colorref(Color.FromArgb(242, 242, 242));
     try
     {
@@ -431,22 +431,22 @@ public sealed partial class MainWindow : Form
   /// <summary>Where the window was, asked before it is shown - or centred, sized for the screen it opens on, when nothing remembers otherwise, there is no such place any more, or what remembers is too small.</summary>
   private void RestorePlace()
   {
-    var screen = (Screen.PrimaryScreen)?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);
+    var screen = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);
     // Example: on a 1920 x 1040 working area this gives 1305 x 748, centred at 307, 146.
     int w = (int)(screen.Width * 0.68), h = (int)(screen.Height * 0.72);
     var wanted = new Rectangle(screen.X + (screen.Width - w) / 2, screen.Y + (screen.Height - h) / 2, w, h);
-    bool was = false;
+    bool maximized = false;
     try
     {
       if (File.Exists(PlaceFile) && JsonNode.Parse(File.ReadAllText(PlaceFile)) is JsonObject p)
       {
         // Each key that is missing or not an integer falls back to the centred value, one field at
         // a time.
-        int X(string k, int fb) => Whole(p[k]) ?? fb;
-        var kept = new Rectangle(X("x", wanted.X), X("y", wanted.Y), X("w", wanted.Width), X("h", wanted.Height));
+        int IntOr(string k, int fb) => Whole(p[k]) ?? fb;
+        var kept = new Rectangle(IntOr("x", wanted.X), IntOr("y", wanted.Y), IntOr("w", wanted.Width), IntOr("h", wanted.Height));
         // a size asked for out of a hand-edited file, or one that no monitor is showing any more, changes nothing but the file
         if (kept.Width >= 640 && kept.Height >= 420 && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(kept)))
-        { wanted = kept; was = p["max"] is JsonValue v && v.TryGetValue<bool>(out var mx) && mx; }
+        { wanted = kept; maximized = p["max"] is JsonValue v && v.TryGetValue<bool>(out var mx) && mx; }
       }
     }
     catch (Exception) { }           // a place this build cannot read changes nothing
@@ -454,7 +454,7 @@ public sealed partial class MainWindow : Form
     StartPosition = FormStartPosition.Manual;
     Bounds = wanted;
     // The normal bounds are set first, so that un-maximising returns to the remembered place.
-    if (was) WindowState = FormWindowState.Maximized;
+    if (maximized) WindowState = FormWindowState.Maximized;
   }
 
   private static int? Whole(JsonNode node) => node is JsonValue v && v.TryGetValue<int>(out var n) ? n : null;
@@ -564,10 +564,9 @@ public sealed partial class MainWindow : Form
     "        switch = $q.StaticType -eq [switch]\n      } } })\n  }\n}\n" +
     "ConvertTo-Json -InputObject @($r) -Depth 4 -Compress";
   /// <summary>
-  /// This is the number of files walked before a find stops and reports that its results are
-  /// incomplete.
+  /// This is the number of results a find lists; past it the find says they were not all of them.
   /// </summary>
-  private const int FIND_MOST = 200;           // at most this many files walked before a find says they were not all of them
+  private const int FIND_MOST = 200;           // at most this many results listed
   private const int FIND_SECONDS = 10;
   /// <summary>
   /// 52L &lt;&lt; 20 is 52 MiB.
@@ -577,9 +576,9 @@ public sealed partial class MainWindow : Form
   private static string _toolsStamp;
 
   /// <summary>
-  /// At most one question waits in the chat box at a time.
+  /// At most one probe of the AI programs' versions runs at a time.
   /// </summary>
-  private int _asking;                         // wants an answer in the chat's own box - one at a time, like every text
+  private int _probingVersions;
   private const string ServerName = "explorer";
   private JsonObject _ais;
 }
