@@ -45,30 +45,30 @@ internal static class Changes
     {
         var diffs = new List<(List<int>, List<int>)>();
         int n = 0;
-        int m = a.Count, N = b.Count;
-        while (n < m && n < N && a[n] == b[n]) { n++; }
+        int endA = a.Count, endB = b.Count;
+        while (n < endA && n < endB && a[n] == b[n]) { n++; }
         // The suffix scan stops at n so it never reuses a line the prefix already matched, even
         // when one list is the other plus a line.
-        while (m > n && N > n && a[m - 1] == b[N - 1]) { m--; N--; }
+        while (endA > n && endB > n && a[endA - 1] == b[endB - 1]) { endA--; endB--; }
 
         if (n > 0) { diffs.Add((Enumerable.Range(0, n).ToList(), Enumerable.Range(0, n).ToList())); }
 
-        int rn = m - n, rm = N - n;                    // the middle (rn × rm)
+        int midA = endA - n, midB = endB - n;                    // the middle (midA × midB)
         var rem = new List<int>();
         var add = new List<int>();
         // Above 4,000,000 cells the int table would take about 16 MB, so a larger middle is given
         // up as one remove-all, add-all group instead.
-        if ((long)rn * rm <= 4_000_000)
+        if ((long)midA * midB <= 4_000_000)
         {
-        var lcs = new int[rn + 1, rm + 1];
-        for (int i = rn - 1; i >= 0; i--)
-            for (int j = rm - 1; j >= 0; j--)
+        var lcs = new int[midA + 1, midB + 1];
+        for (int i = midA - 1; i >= 0; i--)
+            for (int j = midB - 1; j >= 0; j--)
                 lcs[i, j] = a[n + i] == b[n + j] ? lcs[i + 1, j + 1] + 1
                                                  : Math.Max(lcs[i + 1, j], lcs[i, j + 1]);
         int x = 0, y = 0;
-        while (x < rn || y < rm)
+        while (x < midA || y < midB)
         {
-            if (x < rn && y < rm && a[n + x] == b[n + y])
+            if (x < midA && y < midB && a[n + x] == b[n + y])
             {
                 if (rem.Count > 0 || add.Count > 0) { diffs.Add((rem, add)); rem = []; add = []; }
                 diffs.Add(([n + x], [n + y])); x++; y++;                     // equal — its own group
@@ -76,16 +76,16 @@ internal static class Changes
             }
             // Ties go to adding first, so within a group the new lines come before the removed
             // ones in the walk; the later pair check in Kept only needs equal counts.
-            if (y < rm && (x == rn || lcs[x, y + 1] >= lcs[x + 1, y])) add.Add(n + y++);
+            if (y < midB && (x == midA || lcs[x, y + 1] >= lcs[x + 1, y])) add.Add(n + y++);
             else rem.Add(n + x++);
         }
         }
-        else { rem.AddRange(Enumerable.Range(n, rn)); add.AddRange(Enumerable.Range(n, rm)); }
+        else { rem.AddRange(Enumerable.Range(n, midA)); add.AddRange(Enumerable.Range(n, midB)); }
         if (rem.Count > 0 || add.Count > 0) { diffs.Add((rem, add)); }
 
         // After the suffix scan the suffix lengths in a and b are equal, so this group pairs the
         // same count of lines, index for index.
-        if (m < a.Count) { diffs.Add((Enumerable.Range(m, a.Count - m).ToList(), Enumerable.Range(N, b.Count - N).ToList())); }
+        if (endA < a.Count) { diffs.Add((Enumerable.Range(endA, a.Count - endA).ToList(), Enumerable.Range(endB, b.Count - endB).ToList())); }
         return diffs;
     }
     // Carries the values of `looks`, one per line of `was`, over to the lines

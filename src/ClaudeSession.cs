@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace lorneNix;
 
 /// <summary>
-/// One <c>claude</c> session (PRG-AI-009): a long-lived process that
+/// One <c>claude</c> session: a long-lived process that
 /// receives one JSON user message per turn on stdin and streams a part of
 /// its answer for each one on stdout, so an answer shows up while claude
 /// still writes it instead of after the program has let go of it.
@@ -19,7 +19,7 @@ namespace lorneNix;
 /// </remarks>
 public sealed class ClaudeSession : IAI, IDisposable, ILogin
 {
-    /// <summary>The own profile and history claude is kept in (PRG-AI-008).</summary>
+    /// <summary>The own profile and history claude is kept in.</summary>
     public static readonly string Home = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "lorneNix", "claude");
@@ -38,7 +38,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
     private Task _sending = Task.CompletedTask;
 
     /// <summary>
-    /// Where claude is installed (PRG-AI-005): its own installer, then the
+    /// Where claude is installed: its own installer, then the
     /// npm one, then the user's PATH. Resolved from this process as much as
     /// from Explorer: PATH entries made after the Explorer was started are
     /// not visible in its Process.Environment, so claude installed into a
@@ -80,7 +80,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
     /// The start description of claude with the own settings: environment,
     /// form and work folder. Installations under Windows are command files
     /// (.cmd), which CreateProcess cannot run on its own any more than PATH
-    /// finds them (PRG-AI-012) - it ran cmd for the file.
+    /// finds them - it ran cmd for the file.
     /// </summary>
     /// <param name="args">Arguments appended after the fixed ones.</param>
     public static ProcessStartInfo Launch(params string[] args)
@@ -141,7 +141,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
     }
 
     /// <summary>Builds the session the Explorer should use: claude,
-    /// empty tool list, answer via --append-system-prompt (PRG-AI-001).</summary>
+    /// empty tool list, answer via --append-system-prompt.</summary>
     public static IAI Create(AIStart s) => new ClaudeSession(
         s.WorkFolder, s.McpConfigPath, s.Prompt,
         s.ToolNames.Select(n => "mcp__" + s.ServerName + "__" + n));
@@ -160,17 +160,17 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
         _psi.StandardErrorEncoding = new UTF8Encoding(false);
         // cmd ends its command line at a line break and reads quotes and <, >, & its own way, so a
         // script launch (Launch has put "/c" and the script first) takes the prompt from a file.
-        var prompt = _psi.ArgumentList.Count > 0 ? Path.ChangeExtension(mcpConfigPath, ".prompt.txt") : null;
-        if (prompt != null) File.WriteAllText(prompt, systemPromptAppendix, new UTF8Encoding(false));
+        var promptFile = _psi.ArgumentList.Count > 0 ? Path.ChangeExtension(mcpConfigPath, ".prompt.txt") : null;
+        if (promptFile != null) File.WriteAllText(promptFile, systemPromptAppendix, new UTF8Encoding(false));
 
         foreach (var a in new[] {
             "-p", "--input-format", "stream-json", "--output-format", "stream-json",
             "--include-partial-messages", "--verbose",
             "--mcp-config", mcpConfigPath, "--strict-mcp-config",
-            // the basic instruction set is an appendix, not CLAUDE.md (PRG-AI-001)
-            prompt == null ? "--append-system-prompt" : "--append-system-prompt-file", prompt ?? systemPromptAppendix,
+            // the basic instruction set is an appendix, not CLAUDE.md
+            promptFile == null ? "--append-system-prompt" : "--append-system-prompt-file", promptFile ?? systemPromptAppendix,
             "--permission-mode", "default", "--permission-prompts", "none",
-            "--tools", "",          // no shell and no file tools (PRG-AI-010)
+            "--tools", "",          // no shell and no file tools
             "--no-session-persistence"})
             _psi.ArgumentList.Add(a);
         _psi.ArgumentList.Add("--allowedTools");
@@ -201,7 +201,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
     }
 
     /// <summary>
-    /// Starts claude and its reader (PRG-AI-009). Called at the start and
+    /// Starts claude and its reader. Called at the start and
     /// again after a login: claude reads its account at the start, so a
     /// process started before the login answers "not logged in" until it is
     /// started again.
@@ -265,7 +265,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
 
     /// <summary>
     /// claude auth login --claudeai -> navigate to the sign-in page -> the
-    /// OAuth callback writes the token into the own profile (PRG-AI-007).
+    /// OAuth callback writes the token into the own profile.
     /// The browser opens with the sign-in link inside claude; claude's own
     /// receiver accepts the callback. The error output is read too: one
     /// that stays with claude would fill the buffer and stop it. The outcome
@@ -373,8 +373,8 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
         catch (IOException) { }
     }
 
-    // message kinds of the session (PRG-QLT-013):
-    // 1 stream event, 2 assistant message, 3 result, 4 start-up read-back
+    // message kinds of the session: compaction, stream event, assistant message, result,
+    // start-up read-back
     private async Task ReadLoopAsync(Process p, Task<string> stderr)
     {
         var r = p.StandardOutput;
@@ -433,7 +433,7 @@ public sealed class ClaudeSession : IAI, IDisposable, ILogin
                     foreach (var s in m["mcp_servers"]?.AsArray() ?? new JsonArray())
                         if ((string?)s?["name"] is { } name)
                             statuses[name] = (string?)s!["status"] ?? "unknown";
-                    Started?.Invoke(statuses); // PRG-AI-002
+                    Started?.Invoke(statuses);
                     break;
             }
         }

@@ -33,8 +33,8 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
             }
         }
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var owner = Path.Combine(local, "Programs", "OpenAI", "Codex", "bin", "codex.exe");
-        if (File.Exists(owner)) found.Add(owner);
+        var installed = Path.Combine(local, "Programs", "OpenAI", "Codex", "bin", "codex.exe");
+        if (File.Exists(installed)) found.Add(installed);
         try
         {
             var made = Path.Combine(local, "OpenAI", "Codex", "bin");
@@ -123,10 +123,10 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
         try
         {
             Directory.CreateDirectory(Home);
-            var p = Launch(exe, new[] { "--version" });
-            p.RedirectStandardOutput = true; p.RedirectStandardError = true;
-            p.StandardOutputEncoding = new UTF8Encoding(false);
-            using var proc = Process.Start(p);
+            var psi = Launch(exe, new[] { "--version" });
+            psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
+            psi.StandardOutputEncoding = new UTF8Encoding(false);
+            using var proc = Process.Start(psi);
             if (proc is null) return null;
             var read = proc.StandardOutput.ReadToEndAsync();
             // Error output is drained too, so a full pipe cannot block the program.
@@ -244,11 +244,11 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
             bool stop;
             lock (_turn)
             {
-                var finished = (string?)turn["turn"]?["id"];
+                var id = (string?)turn["turn"]?["id"];
                 // A turn that already ended before its start reply arrived must not become the
                 // current turn, or a later Interrupt would target a finished turn.
-                if (finished is null || finished == _endedTurn) return;
-                _turnId = finished; stop = _stopWanted;
+                if (id is null || id == _endedTurn) return;
+                _turnId = id; stop = _stopWanted;
             }
             // A stop asked for while the turn id was still unknown is carried out here, once the
             // id is known.
@@ -351,11 +351,11 @@ public sealed class CodexSession : IAI, IDisposable, ILogin
                 // over.
                 if (_startedSaid || (string?)p["name"] != _serverName || status == "starting") break;
                 _startedSaid = true;
-                var said = new Dictionary<string, string>(StringComparer.Ordinal)
+                var statuses = new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     [_serverName] = status switch { "ready" => "connected", _ => status ?? "unknown" }
                 };
-                Started?.Invoke(said); break;
+                Started?.Invoke(statuses); break;
             case "item/started":
                 var item = p["item"];
                 var kind = (string?)item?["type"];

@@ -10,15 +10,14 @@ namespace lorneNix;
 /// </summary>
 public interface IAI : IDisposable
 {
-    // One AI CLI — the Claude Code or Gemini CLI child process — driven by
+    // One AI CLI — the Claude Code or Codex CLI child process — driven by
     // any tool. The event surface carries non-UI types only. Every handler
     // may run off the UI thread, so consumers marshal to the UI thread
     // before touching a control.
 
     /// <summary>
-    /// The session is up (the CLI's init event, carrying its model list),
-    /// or the active model just changed (the CLI's config_updated event;
-    /// the dictionary then has the single Model key).
+    /// The session is up: each MCP server the CLI was given, with its status
+    /// (claude's init event, Codex's mcpServer/startupStatus/updated).
     /// </summary>
     event Action<IReadOnlyDictionary<string, string>> Started;
 
@@ -28,10 +27,10 @@ public interface IAI : IDisposable
     /// <summary>The AI reported running a tool; the string summarises it.</summary>
     event Action<string> ToolUse;
 
-    /// <summary>The turn ended. Carries the full reply text (empty if the turn failed or was interrupted).</summary>
+    /// <summary>The turn ended. Carries null when it went well, else why it did not.</summary>
     event Action<string> TurnFinished;
 
-    /// <summary>The CLI summarised its context window (Gemini's chat.compressed event).</summary>
+    /// <summary>The CLI summarised its context window (claude's compact_boundary, Codex's thread/compacted).</summary>
     event Action Compacted;
 
     /// <summary>The CLI process exited. The normal stop is Dispose; this is the unsolicited case.</summary>
@@ -61,13 +60,14 @@ public interface IAI : IDisposable
 }
 
 /// <summary>
-/// A failed sign-in shows up as an exception and a cancelled one as null, so callers must handle
-/// both outcomes. Ctrl-L goes through LoginAsync just like a sign-in raised by NeedsLogin.
+/// A sign-in answers null when done and the error text when it failed; a newer sign-in or the
+/// session's end cancels it (OperationCanceledException). The page's Log in goes through
+/// LoginAsync just like a sign-in raised by NeedsLogin.
 /// </summary>
 public interface ILogin
 {
-    // A sign-in, whether fired by the tool or requested by hand (Ctrl-L: to
-    // switch accounts). The tool opens the host's log-in box and awaits
+    // A sign-in, whether fired by the tool or requested by hand (the page's Log in,
+    // to switch accounts). The tool opens the host's log-in box and awaits
     // LoginAsync; whether that runs the CLI interactively or in the
     // browser is the provider's business. A freshly launched tool asks once
     // at Started — it can only tell auth from quota from model refusals by
@@ -75,7 +75,7 @@ public interface ILogin
 
     event Action NeedsLogin;
 
-    // Null if cancelled; throws if the sign-in failed.
+    // Null once signed in; the error text if the sign-in failed.
     System.Threading.Tasks.Task<string> LoginAsync();
 }
 

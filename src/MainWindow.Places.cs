@@ -37,8 +37,8 @@ public sealed partial class MainWindow : Form
 			AIFolder, ServerName, _mcp.Endpoint, _mcp.Token, _mcpConfig, _mcp.Names.ToList(),
 			PromptWithInstructions()));
 		if (session is ILogin login) login.NeedsLogin += () => PushAI("login", "", session);
-		session.Started += id => { try { if (!IsDisposed) BeginInvoke(() => Push(new JsonObject {
-			["event"] = "ai", ["kind"] = "start", ["env"] = id.ToJsonValue() })); } catch (Exception) { } };
+		session.Started += facts => { try { if (!IsDisposed) BeginInvoke(() => Push(new JsonObject {
+			["event"] = "ai", ["kind"] = "start", ["env"] = facts.ToJsonValue() })); } catch (Exception) { } };
 		session.TextDelta += text => PushAI("text", text, session);
 		session.ToolUse += name => PushAI("tool", name, session);
 		session.TurnFinished += why => PushAI("finished", why, session);

@@ -142,7 +142,7 @@ internal static class Online
         {
             // The list is replaced, not merged, so a PC removed elsewhere drops out of "known"
             // too.
-            t["known"] = new JsonArray([.. pcs.Select(pc => (JsonNode)JsonValue.Create((string?)pc!["key_id"])!)]);
+            t["known"] = new JsonArray([.. pcs.Select(pc => JsonValue.Create((string?)pc!["key_id"])!)]);
             t["username"] = (string?)body["username"];
             t["uid"] = (string?)body["uid"];
         });
@@ -218,7 +218,7 @@ internal static class Online
             t["uid"] = (string?)body["uid"];
             // Only this PC's own key_id is known after joining, so the next account look flags
             // every other PC as added.
-            t["known"] = new JsonArray((JsonNode)JsonValue.Create((string?)body["key_id"])!);
+            t["known"] = new JsonArray(JsonValue.Create((string?)body["key_id"])!);
         });
 
         return new JsonObject
@@ -314,7 +314,7 @@ internal static class Online
         {
             var made = MainWindow.WriteZip(zip, paths, MaxShare, (string?)args["password"], args["aes"] as JsonValue is { } aes && aes.GetValue<bool>(), default, null);
             if (made is not null)
-                return made == "over the limit"
+                return made == MainWindow.ZipTooBig
                     ? new JsonObject { ["error"] = "too_big" }
                     : new JsonObject { ["error"] = "zip_failed", ["detail"] = made };
             return SendFile(stateDir, key, zip, name, args, percent);
@@ -346,9 +346,9 @@ internal static class Online
         }, key);
         if (status != 201) return Failed(status, body);
 
-        using var content = new HttpRequestMessage(HttpMethod.Post, "/api/desktop/share/upload") { Content = new Upload(file, percent) };
-        content.Headers.Add("X-Share-Token", (string?)body["token"]);
-        using var reply = Uploads.SendAsync(content).GetAwaiter().GetResult();
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/desktop/share/upload") { Content = new Upload(file, percent) };
+        request.Headers.Add("X-Share-Token", (string?)body["token"]);
+        using var reply = Uploads.SendAsync(request).GetAwaiter().GetResult();
         using var stream = new StreamReader(reply.Content.ReadAsStream());
 
         JsonObject done;
@@ -405,9 +405,7 @@ internal static class Online
         using var key = Open((string?)Read(file)["key"])
             ?? throw new InvalidOperationException("This PC is not connected.");
 
-        int status;
-        JsonObject body;
-        (status, body) = Send("GET", "/api/desktop/share/list", null, key);
+        var (status, body) = Send("GET", "/api/desktop/share/list", null, key);
         if (status != 200) return Failed(status, body);
 
         Update(file, t =>
