@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Form
 
     // ------------------------------------------------------------- Save all
 
-    // Spreadsheet edits live in the browser until saved; the resident core has no copy.
+    // Edits of open documents live in the page until saved; the core has no copy.
     private async Task<int> UnsavedCountAsync()
     {
         try
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Form
         var args = msg["args"]?.AsObject() ?? new JsonObject();
 
         // Find is the one operation allowed to outlive this message: it keeps
-        // walking and posts its own results. Stop finds / job-stop interrupt it.
+        // walking and posts its own results. find-stop interrupts it.
         if (op == "find") { _ = FindAsync(id, args); return; }
 
         // The tools folder scans every .ps1 in it: many small file reads on a share.
@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Form
         // The online account (connect, PCs, recovery codes, shares): web round trips, each signed.
         if (op.StartsWith("online-", StringComparison.Ordinal)) { _ = OffThreadAsync(id, () => Online.Run(op, args, StateDir)); return; }
 
-        // The spreadsheet page recalculates through its own engine and sends back the figures.
+        // The page sends the sheet's text; the core recalculates it and sends back the figures.
         if (op == "xlsx-calc")
         {
             // Delimited text files are formatted here; only real workbooks are recalculated.
@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Form
         "zip-peek" => ZipPeek(Require(args, "path")),
         "zip-unlock" => ZipUnlock(Require(args, "path"), (string)args["password"] ?? ""),
 
-        // Find runs asynchronously (see OnWebMessage); these two reach into it.
+        // Find runs asynchronously (see OnWebMessage) and find-stop reaches into it; job-stop into a job.
         "find-stop" => StopFinds(),
         "job-stop" => StopJob(Require(args, "id")),
 
@@ -476,7 +476,7 @@ public sealed partial class MainWindow : Form
     // Starts the AI once the page is ready; again for another program, or once it stops answering.
     private JsonNode StartAI(string kind, string instructions = null)
     {
-        _instructions = instructions ?? "";   // the page's own rules
+        _instructions = instructions ?? "";   // the user's own instructions, from Settings
         // Compared before the session starts, so choosing another program replaces a running
         // session.
         var switching = kind != _aiKind;
@@ -527,14 +527,14 @@ public sealed partial class MainWindow : Form
         if (_session is not ILogin login) throw new InvalidOperationException("This AI logs in on its own, outside the window.");
         // Kept so the result can be tied to the session that asked, even if a new one has started
         // since.
-        var given = _session;
+        var asking = _session;
         Task.Run(async () =>
         {
             string error;
             try { error = await login.LoginAsync(); }
             catch (OperationCanceledException) { return; }
             catch (Exception ex) { error = ex.Message; }
-            PushAI(error == null ? "logged-in" : "error", error ?? "", given);
+            PushAI(error == null ? "logged-in" : "error", error ?? "", asking);
         });
         return new JsonObject { ["started"] = true };
     }
@@ -584,8 +584,7 @@ public sealed partial class MainWindow : Form
             _shell.Goto(folder);
 
         // The block number ties later output and the done event to this command.
-        var n = _shell.Send(text);
-        return new JsonObject { ["block"] = n, ["folder"] = _shell.Folder };
+        return new JsonObject { ["block"] = _shell.Send(text), ["folder"] = _shell.Folder };
     }
 
     private JsonNode ShellStop()

@@ -14,12 +14,10 @@ using System.Windows.Forms;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using ExcelW = DocumentFormat.OpenXml.Spreadsheet;
-using WordW = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace lorneNix;
 
-/// <summary>The whole window: a frameless surface, the Explorer on this machine behind it, the assistant beside it.</summary>
+/// <summary>The whole window: one page filling it, the Explorer on this machine behind it, the assistant beside it.</summary>
 public sealed partial class MainWindow : Form
 {
   private const string HostName = "app.local";
@@ -29,7 +27,7 @@ public sealed partial class MainWindow : Form
   private readonly string _given;
   private readonly WebView2 _web = new();
 
-  /// <summary>Every search in flight - broken off when the window closes, so an endless share cannot outlive it.</summary>
+  /// <summary>Every search in flight, so that find-stop can break each one off.</summary>
   private readonly HashSet<CancellationTokenSource> _finds = new();
 
   /// <summary>
@@ -147,10 +145,10 @@ public sealed partial class MainWindow : Form
   private const ushort FOF_ALLOWUNDO = 0x0040;                       // deletion to the Recycle Bin, the best-effort promise
   private const ushort FOF_NOCONFIRMMKDIR = 0x0200;                  // copying or moving must create folders freely - Explorer asks nothing about that either
 
-  /// <summary>Reading a file or a part of one answers in under this many bytes; the rest is said to be there, so a large file never costs its whole weight in conversation.</summary>
+  /// <summary>A file is read only under this many bytes; a larger one answers too-big, so a large file never costs its whole weight in conversation.</summary>
   internal const long ReadCap = 16L << 20;
 
-  /// <summary>Reading an archive's contents is a directory listing, never an extraction: a zip claims nothing about the length of what it holds.</summary>
+  /// <summary>What WriteZip answers when the archive it writes would pass its size limit.</summary>
   internal const string ZipTooBig = "over the limit";
 
   private IAI _session;

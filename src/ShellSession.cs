@@ -33,7 +33,7 @@ public sealed class ShellSession : IDisposable
         };
         foreach (var a in new[] { "-NoLogo", profile ? null : "-NoProfile", "-NonInteractive", "-Command", "-" })
             if (a != null) _psi.ArgumentList.Add(a);
-        // The folder travels in the environment, never between the script's quotes.
+        // The tools folder travels in the environment, never between the script's quotes.
         _psi.Environment["CE_TOOLS"] = tools;
     }
 
