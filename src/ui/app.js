@@ -128,7 +128,7 @@ const nameOf = path => path.replace(/[\\/]+$/, '').split(/[\\/]/).pop();
 const stem = name => name.replace(/(.)\.[^.]*$/, '$1');
 const join = (folder, name) =>
   /[\\/]$/.test(folder) ? folder + name : folder + (folder.includes('/') ? '/' : '\\') + name;
-const count = paths => paths.length === 1 ? nameOf(paths[0]) : paths.length + ' items';
+const nameOrCount = paths => paths.length === 1 ? nameOf(paths[0]) : paths.length + ' items';
 const where = p => p.label || p.path;
 
 // ---------------------------------------------------------------------- panels
@@ -541,7 +541,7 @@ async function made(p, r) {
 }
 
 function transfer(p, op, paths, to, after) {
-  const verb = op === 'copy' ? 'Copy' : 'Move', label = `${verb} ${count(paths)} to ${to}`;
+  const verb = op === 'copy' ? 'Copy' : 'Move', label = `${verb} ${nameOrCount(paths)} to ${to}`;
   openDialog({
     title: verb, text: label + '?', ok: verb,
     fields: [{ id: 'fresh', type: 'checkbox', label: 'Keep both when a name is already there (else replace it)', value: true }],
@@ -649,8 +649,8 @@ const actions = {
     });
   },
   del: (p, paths = some(p)) => openDialog({
-    title: 'Delete', text: `Move ${count(paths)} to the trash?` + (paths.length > 1 ? '\n' + paths.map(nameOf).join('\n') : ''),
-    ok: 'Delete', run: () => job(p, 'delete', { paths }, 'Delete ' + count(paths)),
+    title: 'Delete', text: `Move ${nameOrCount(paths)} to the trash?` + (paths.length > 1 ? '\n' + paths.map(nameOf).join('\n') : ''),
+    ok: 'Delete', run: () => job(p, 'delete', { paths }, 'Delete ' + nameOrCount(paths)),
   }),
   copy: (p, paths = some(p), to = other(p).path) => transfer(p, 'copy', paths, to),
   move: (p, paths = some(p), to = other(p).path) => transfer(p, 'move', paths, to),
@@ -670,14 +670,14 @@ const actions = {
   },
 
   compress: (p, paths = some(p), name) => openDialog({
-    title: 'Compress', text: `${count(paths)} into a zip in ${where(p)}`, ok: 'Compress',
+    title: 'Compress', text: `${nameOrCount(paths)} into a zip in ${where(p)}`, ok: 'Compress',
     fields: [
       { id: 'name', label: 'Name', value: name ?? (paths.length === 1 ? stem(nameOf(paths[0])) : nameOf(p.path) || 'archive') + '.zip' },
       { id: 'password', type: 'password', label: 'Password (none: not locked)' },
       { id: 'aes', type: 'checkbox', label: 'AES-256 (else ZipCrypto)', value: true },
     ],
     run: v => job(p, 'compress', { folder: p.path, paths, name: v.name, ...(v.password ? { password: v.password, aes: v.aes } : {}) },
-      'Compress ' + count(paths)),
+      'Compress ' + nameOrCount(paths)),
   }),
   // Looks inside first: what it holds, and whether it is locked. Unticked roots are left out.
   extract: async (p, zip = one(p)) => {

@@ -254,7 +254,7 @@ function parse(address) {
   return { kind: m[1], path, range, text: address };
 }
 
-// The open document of a file: [panel, doc].
+// The open document of a file.
 function openDoc(path) {
   for (const p of panels()) { const d = docOf(p); if (d && same(d.path, path)) return d; }
   throw new Error(`${path} is not open in a panel: open it with open_in_panel, or read it with read_file.`);
@@ -368,7 +368,7 @@ function pieces(d, range) {
   });
 }
 
-// A piece's lines with the named part put in place of `text`: {from, to, old[], lines[]}.
+// A piece's lines with `text` put in place of the named part: {from, to, old[], lines[]}.
 function changed(d, p, text) {
   const all = linesOf(d), old = all.slice(p.a - 1, p.b);
   let lines;
