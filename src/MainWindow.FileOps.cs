@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Form
         if (stoppable) lock (_jobStops) _jobStops[id] = stop;
         // The share the work has done, put to the window as the job runs -
         // asked for no more than four times a second, so it cannot flood it.
-        var said = DateTime.MinValue;
+        var lastPush = DateTime.MinValue;
         var worker = new Thread(() =>
         {
             string status;
@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Form
                     // At most one progress push every 250 ms, which is four a second. A share that
                     // falls inside the gap is dropped. The final state always reaches the window
                     // through PushJob.
-                    if ((now - said).TotalMilliseconds < 250) return;
-                    said = now;
+                    if ((now - lastPush).TotalMilliseconds < 250) return;
+                    lastPush = now;
                     // The share is clamped because files can grow between the sizing pass and the
                     // writing. For example, 30,000 of 120,000 bytes is 0.25 and is shown as 25.
                     PushJobProgress(id, (int)Math.Round(Math.Clamp(share, 0, 1) * 100));

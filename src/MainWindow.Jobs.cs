@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Form
         return Convert.ToHexString(SHA256.HashData(s));
     }
 
-    // How two copies of a folder differ. Size and date say so in milliseconds.
+    // How two copies of a folder differ. Size and date say so, dates within two seconds.
     // With content asked for, same-sized files are hashed - but the cloud has no local copy,
     // so a sum over its files is a download, and the date stands in.
     static JsonNode Compare(JsonObject args)
@@ -338,7 +338,7 @@ public sealed partial class MainWindow : Form
             var rel = Inside(e.FullName)!;
             var target = Path.GetFullPath(Path.Combine(to, rel.Replace('/', Path.DirectorySeparatorChar)));
 
-            // The zip is allowed to name its way anywhere on the disk.
+            // A zip can name its way anywhere on the disk, so a name that leaves the target is refused.
             if (!target.StartsWith(dest, StringComparison.OrdinalIgnoreCase))
                 return rel + " would land outside " + Path.GetFileName(to);
 

@@ -155,16 +155,16 @@ internal static class Xlsx
     /// </summary>
     internal static string LettersOf(int col)
     {
-        string Letters = "";
+        string letters = "";
 
         // Columns count from 1 with no zero digit: 28 gives AB, 26 gives Z.
         for (; col > 0; col = (col - 1) / 26)
         {
             char c = (char)('A' + (col - 1) % 26);
-            Letters = c + Letters;
+            letters = c + letters;
         }
 
-        return Letters;
+        return letters;
     }
 
     private static readonly Regex CellRef = new(@"^([A-Z]{1,3})([1-9][0-9]*)$");
